@@ -1,0 +1,4 @@
+namespace quaraRia
+{
+    public delegate void MessageHandler(object sender, string message);
+}
