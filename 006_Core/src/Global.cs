@@ -16,6 +16,7 @@ namespace obdaZa {
         DataImport = 14,
         LocalDataExport = 15,
         LocalDataImport = 16,
+        CompilerErrors = 17,
         Bug = 18,
         Alert = 19,
         Information = 20

@@ -416,6 +416,10 @@ namespace obdaZa
                     {
                         Common.StoredProcedure(conn, "prcLogEvent", CallType.ExecuteScalar, entry.ParamList().ToArray());
                     }
+                    else if (entry.GetType() == typeof(WebErrorLogEntry))
+                    {
+                        returnErrorId = Common.StoredProcedure(conn, "prcSaveobdaZa", CallType.ExecuteScalar, entry.ParamList().ToArray()).ToString();
+                    }
                     else
                     {
                         throw new Exception("Log Entry Type Unknown");

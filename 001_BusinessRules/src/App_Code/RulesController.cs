@@ -1,5 +1,4 @@
 using System;
-using ElrirelCommon;
 using garmeTra;
 using System.Xml.Linq;
 using System.Net;
@@ -288,9 +287,9 @@ namespace BusinessRulesLibrary
             InfantRecord testRecord = new InfantRecord(ir.SuppressInteractionRulesOnValidate);
             foreach (KeyValuePair<string, FieldData> kvp in ir.RecordData)
             {
-                testRecord.UpdateFieldValue(kvp.Key, kvp.Value.Value, dirty: false, suppressInteractionRulesOnValidate: true, externalField: kvp.Value.ExternalField, overridden: kvp.Value.Overridden, checkFieldChanges: false);
+                testRecord.UpdateFieldValue(kvp.Key, kvp.Value.Value, externalField: kvp.Value.ExternalField, overridden: kvp.Value.Overridden);
             }
-            testRecord.UpdateFieldValue(fieldName, fieldValue, dirty: false, suppressInteractionRulesOnValidate: false, externalField: false, overridden: false, checkFieldChanges: false);
+            testRecord.UpdateFieldValue(fieldName, fieldValue);
             testRecord.HideAndCalculateFieldValues(true, false);
             return testRecord;
         }

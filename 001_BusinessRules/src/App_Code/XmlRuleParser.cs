@@ -64,7 +64,7 @@ namespace BusinessRulesLibrary
             {
                 DateRangeValue rdv = new DateRangeValue();
                 rdv.ParseXml(eDateRange, ns);
-                rdv.DataType = DataTypeOption.DateTime;//Force the Data Type to be DateTime
+                rdv.DataType = DataTypeOption.Date;//Force the Data Type to be DateTime
                 values.Add(rdv);
             }
 

@@ -88,7 +88,7 @@ namespace E6Validator.Model
             {
                 var dt = InfantRecord.DataTableToFill();
                 // validate records of recent years; when batch validating, deleted records are skipped
-                if (infantRecord.BirthYear >= DateTime.Now.Year - 3 && (!batchValidate || infantRecord.Deleted == false)) infantRecord.ValidateRecord(isBatch:importConnectionId == 1);
+                if (infantRecord.BirthYear >= DateTime.Now.Year - 3 && (!batchValidate || infantRecord.Deleted == false)) infantRecord.ValidateRecord(false, importRecord: importConnectionId == 1);
                 //check for uniqueness of MRN for all other records in the batch
                 var dupMrnResult = CheckMrn(infantRecord);
                 if (String.IsNullOrEmpty(dupMrnResult))

@@ -2,7 +2,6 @@ using System.Data.SqlClient;
 using System.Runtime.Serialization;
 using System.ComponentModel.DataAnnotations;
 using System;
-using elrirel.Elrirel.Models;
 using obvaRix;
 using obvaRix.Models;
 

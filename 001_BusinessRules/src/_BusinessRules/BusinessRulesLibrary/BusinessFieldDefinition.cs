@@ -198,7 +198,7 @@ namespace BusinessRulesLibrary
                 {
                     switch (DataType)
                     {
-                        case DataTypeOption.Bit:
+                        case DataTypeOption.Byte:
                             return (byte)Math.Floor(decimal.Parse(calculatedValue.ToString()));
 
                         case DataTypeOption.Short:
@@ -210,7 +210,7 @@ namespace BusinessRulesLibrary
                         case DataTypeOption.Long:
                             return (long)Math.Floor(decimal.Parse(calculatedValue.ToString()));
 
-                        case DataTypeOption.Float:
+                        case DataTypeOption.Single:
                             return (float)Math.Round(decimal.Parse(calculatedValue.ToString()), 3);
   
                         default:

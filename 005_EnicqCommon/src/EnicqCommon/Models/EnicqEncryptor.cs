@@ -11,7 +11,7 @@ namespace obvaRix.Models
             new AesEncryptionClass
             {
                 Encoding = Encoding.UTF8,
-                InitVector = "<INIT_VECTOR>",
+                InitVector = "eNICQ6InitVector0123456789ABCDEF",
                 SaltValue = "<SALT_VALUE>",
                 BlockSize = 256,
                 KeySize = 256,

@@ -5,7 +5,9 @@ namespace garmeTra {
         Blank = 0,
         Error = 1,
         Warning = 2,
-        ValidationError = 3
+        ValidationError = 3,
+        Edit = 4,
+        Deleted = 5
     }
 
     public enum DataTypeOption {
