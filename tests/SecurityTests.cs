@@ -75,8 +75,17 @@ namespace EnicqTests
             return context;
         }
 
+        // System.Web's machine key turns this domain's configuration to the web's (no appSettings):
+        // the cookie runs in a domain of its own.
         [Fact]
         public void CookieHandlerSignsAndReadsBackCookieData()
+        {
+            AppDomain web = AppDomain.CreateDomain("web", null, AppDomain.CurrentDomain.SetupInformation);
+            web.DoCallBack(CookieRoundTrip);
+            AppDomain.Unload(web);
+        }
+
+        private static void CookieRoundTrip()
         {
             var handler = new CookieHandler();
             var data = new CookieData
