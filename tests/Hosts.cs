@@ -11,40 +11,42 @@ using SqlServerStandIn;
 namespace EnicqTests
 {
     /// <summary>
-    /// Starts the SQL Server stand-in in this process on a free port, once, and points the connection file and the
-    /// config's connection strings at it. Each test starts from an empty database.
+    /// Starts the SQL Server stand-in in this process, once, at the port of the App.config's connection strings,
+    /// and points the connection file at it. Each test starts from an empty database.
     /// </summary>
     public static class Hosts
     {
         private static TdsServer _sql;
+        private static bool _stopped;
 
         public static string ConnectionFilePath =>
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), ConfigurationManager.AppSettings["ConnectionFileName"]);
 
-        public static string SqlConnectionString(int port) => "Data Source=127.0.0.1," + port + ";Initial Catalog=eNICQ;User ID=enicq;Password=enicq;Encrypt=false;Connect Timeout=5";
+        public static string ConnectionString => ConfigurationManager.ConnectionStrings["MasterConnectionString"].ConnectionString;
 
-        public static string ConnectionString => SqlConnectionString(_sql.Port);
+        public static string SqlConnectionString(int port) => ConnectionString.Replace("47133", port.ToString());
 
         public static Database Sql()
         {
-            if (_sql == null)
+            if (_sql == null || _stopped)
             {
-                _sql = new TdsServer(new Database());
-                _sql.Start();
-                Configuration config = ConfigurationManager.OpenMappedExeConfiguration(
-                    new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile }, ConfigurationUserLevel.None);
-                foreach (string name in new[] { "MasterConnectionString", "EventConnectionString", "SecurityConnection" })
-                {
-                    config.ConnectionStrings.ConnectionStrings.Remove(name);
-                    config.ConnectionStrings.ConnectionStrings.Add(new ConnectionStringSettings(name, ConnectionString));
-                }
-                config.Save();
-                ConfigurationManager.RefreshSection("connectionStrings");
+                _sql = _sql ?? new TdsServer(new Database());
+                _sql.Start(47133);
+                System.Data.SqlClient.SqlConnection.ClearAllPools(); // the pools' failed state after a stop
+                _stopped = false;
             }
             WriteConnectionFile(ConnectionString);
             EncryptedXmlConfigurationManager.GetConfigurationManager(ConnectionFilePath);
             ApplicationConfiguration.ConnectionString = ConnectionString;
             return _sql.Database = new Database();
+        }
+
+        /// <summary>Stops the stand-in until the next Sql(): nothing answers at its port.</summary>
+        public static void StopSql()
+        {
+            _sql.Stop();
+            System.Data.SqlClient.SqlConnection.ClearAllPools();
+            _stopped = true;
         }
 
         public static void WriteConnectionFile(string connectionString, string proxy = "")
