@@ -17,6 +17,7 @@ namespace EnicqTests
     public static class Hosts
     {
         private static TdsServer _sql;
+        private static ElrirelServicesStandIn.Registry _registry;
         private static bool _stopped;
 
         public static string ConnectionFilePath =>
@@ -39,6 +40,17 @@ namespace EnicqTests
             EncryptedXmlConfigurationManager.GetConfigurationManager(ConnectionFilePath);
             ApplicationConfiguration.ConnectionString = ConnectionString;
             return _sql.Database = new Database();
+        }
+
+        /// <summary>The registry stand-in, started once in this process on a free port.</summary>
+        public static ElrirelServicesStandIn.Registry Registry()
+        {
+            if (_registry == null)
+            {
+                _registry = new ElrirelServicesStandIn.Registry();
+                _registry.Start();
+            }
+            return _registry;
         }
 
         /// <summary>Stops the stand-in until the next Sql(): nothing answers at its port.</summary>
