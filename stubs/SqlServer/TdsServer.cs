@@ -345,6 +345,7 @@ namespace SqlServerStandIn
 
         public bool End => _pos >= _data.Length;
 
+        // LOGIN7: the database name's offset and length stand at 68 and 70
         public string Login7Database()
         {
             _pos = BitConverter.ToUInt16(_data, 68);
@@ -360,34 +361,21 @@ namespace SqlServerStandIn
         public string BVarChar() => Unicode(Byte());
         public string UsVarChar() => Unicode(UInt16());
 
-        /// <summary>TYPE_INFO: the type byte, its length or scale, its collation; a TVP's column types.</summary>
+        /// <summary>TYPE_INFO of the types the client sends: INTN, BITN, DATETIMN, NVARCHAR/NCHAR and table-valued parameters.</summary>
         public TypeInfo TypeInfo()
         {
             var info = new TypeInfo { Type = Byte() };
             switch (info.Type)
             {
-                case 0x26: case 0x68: case 0x6D: case 0x6E: case 0x6F: case 0x24:
+                case 0x26: case 0x68: case 0x6F:
                     info.Length = Byte();
                     break;
-                case 0x6A: case 0x6C: // decimal, numeric: length, precision, scale
-                    info.Length = Byte();
-                    Skip(1);
-                    info.Scale = Byte();
-                    break;
-                case 0x29: case 0x2A: case 0x2B:
-                    info.Scale = Byte();
-                    break;
-                case 0x28:
-                    break;
-                case 0xE7: case 0xEF: case 0xA7: case 0xAF:
+                case 0xE7: case 0xEF:
                     info.Length = UInt16();
-                    Skip(5);
-                    break;
-                case 0xA5: case 0xAD:
-                    info.Length = UInt16();
+                    Skip(5); // collation
                     break;
                 case 0xF3:
-                    BVarChar(); BVarChar(); BVarChar();
+                    BVarChar(); BVarChar(); BVarChar(); // database, schema and type names
                     int count = UInt16();
                     info.Columns = new List<TypeInfo>();
                     for (int i = 0; count != 0xFFFF && i < count; i++)
@@ -396,12 +384,7 @@ namespace SqlServerStandIn
                         info.Columns.Add(TypeInfo());
                         BVarChar();
                     }
-                    while (_data[_pos] != 0x00) // optional ORDER_UNIQUE (0x10), COLUMN_ORDERING (0x11)
-                    {
-                        int entries = (Byte() == 0x10 ? 3 : 2);
-                        Skip(entries * UInt16());
-                    }
-                    Skip(1);
+                    Skip(1); // end of the metadata
                     break;
                 default:
                     throw new NotSupportedException("TDS type 0x" + info.Type.ToString("X2"));
@@ -414,50 +397,25 @@ namespace SqlServerStandIn
             if (info.Type == 0xF3)
             {
                 var rows = new List<object[]>();
-                while (Byte() == 0x01)
+                while (Byte() == 0x01) // a row, else the end
                 {
                     rows.Add(info.Columns.Select(Value).ToArray());
                 }
                 return rows;
             }
-            bool text = info.Type == 0xE7 || info.Type == 0xEF || info.Type == 0xA7 || info.Type == 0xAF;
-            byte[] bytes;
-            if (info.Length == 0xFFFF)
+            if (info.Type == 0xE7 || info.Type == 0xEF)
             {
-                bytes = Plp();
+                int length = info.Length == 0xFFFF ? 0 : UInt16();
+                byte[] text = info.Length == 0xFFFF ? Plp() : length == 0xFFFF ? null : Bytes(length);
+                return text == null ? null : Encoding.Unicode.GetString(text);
             }
-            else
+            byte[] bytes = Bytes(Byte());
+            switch (bytes.Length == 0 ? 0 : info.Type)
             {
-                int length = info.Type >= 0xA5 ? UInt16() : Byte();
-                if (length == 0xFFFF || (length == 0 && !text && info.Type < 0xA5)) return null;
-                bytes = Bytes(length);
-            }
-            if (bytes == null) return null;
-            switch (info.Type)
-            {
-                case 0x26:
-                    return bytes.Length == 1 ? bytes[0] : bytes.Length == 2 ? BitConverter.ToInt16(bytes, 0) : bytes.Length == 4 ? BitConverter.ToInt32(bytes, 0) : (object)BitConverter.ToInt64(bytes, 0);
-                case 0x68:
-                    return bytes[0] != 0;
-                case 0x6D:
-                    return bytes.Length == 4 ? BitConverter.ToSingle(bytes, 0) : BitConverter.ToDouble(bytes, 0);
-                case 0x6F:
-                    return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(bytes, 0)).AddMilliseconds(BitConverter.ToUInt32(bytes, 4) * 10 / 3.0);
-                case 0x2A: case 0x28:
-                    var date = new byte[4];
-                    Array.Copy(bytes, bytes.Length - 3, date, 0, 3);
-                    var time = new byte[8];
-                    Array.Copy(bytes, 0, time, 0, bytes.Length - 3);
-                    return DateTime.MinValue.AddDays(BitConverter.ToInt32(date, 0)).AddTicks(BitConverter.ToInt64(time, 0) * (long)Math.Pow(10, 7 - info.Scale));
-                case 0x6A: case 0x6C:
-                    var magnitude = new byte[16];
-                    Array.Copy(bytes, 1, magnitude, 0, bytes.Length - 1);
-                    var d = new decimal(BitConverter.ToInt32(magnitude, 0), BitConverter.ToInt32(magnitude, 4), BitConverter.ToInt32(magnitude, 8), bytes[0] == 0, (byte)info.Scale);
-                    return d;
-                case 0x24:
-                    return new Guid(bytes);
-                default:
-                    return text ? (info.Type == 0xE7 || info.Type == 0xEF ? Encoding.Unicode.GetString(bytes) : Encoding.GetEncoding(1252).GetString(bytes)) : (object)bytes;
+                case 0: return null;
+                case 0x68: return bytes[0] != 0;
+                case 0x6F: return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(bytes, 0)).AddMilliseconds(BitConverter.ToUInt32(bytes, 4) * 10 / 3.0);
+                default: return bytes.Length == 1 ? bytes[0] : bytes.Length == 2 ? BitConverter.ToInt16(bytes, 0) : bytes.Length == 4 ? BitConverter.ToInt32(bytes, 0) : (object)BitConverter.ToInt64(bytes, 0);
             }
         }
 
@@ -480,7 +438,6 @@ namespace SqlServerStandIn
     {
         public byte Type;
         public int Length;
-        public int Scale;
         public List<TypeInfo> Columns;
     }
 }
