@@ -158,9 +158,14 @@ namespace EnicqTests
             File.Delete(logFile);
             Hosts.StopSql();
             Assert.Equal("", lumberjack.Log(new ErrorLogEntry(7, "Written to the file", "Save", 3)));
+            Assert.Equal("", lumberjack.Log(new EventLogEntry("Logout", centerId: 12, memo: "Event to the file")));
+            Assert.Equal("", lumberjack.Log(new WebErrorLogEntry("Web", EventType.Bug, "Web error to the file")));
             string text = File.ReadAllText(logFile);
             Assert.Contains("Written to the file", text);
             Assert.Contains("\"ErrorCode\":7", text);
+            Assert.Contains("\"Memo\":\"Event to the file\"", text);
+            Assert.Contains("\"EventLogType\":\"Logout\"", text);
+            Assert.Contains("Web error to the file", text);
         }
 
         [Fact]

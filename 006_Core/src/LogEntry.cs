@@ -339,9 +339,13 @@ namespace obdaZa
     [DataContract]
     public class EventLogEntry : AbstractLogEntry
     {
+        [DataMember]
         public string Memo { get; set; }
+        [DataMember]
         public string EventLogType { get; set; }
+        [DataMember]
         public int ElrirelInfantId { get; set; }
+        [DataMember]
         public int UserId { get; set; }
 
         public EventLogEntry(string eventLogType, int userId = -1, int centerId = -1, int elrirelInfantId = -1, string memo = "")
@@ -455,11 +459,10 @@ namespace obdaZa
                 }
                 using (var output = File.AppendText(path))
                 {
-                    var ser = new DataContractJsonSerializer(typeof(ErrorLogEntry));
                     using (var stream2 = new MemoryStream())
                     {
                         foreach (AbstractLogEntry entry in Entries)
-                            ser.WriteObject(stream2, entry);
+                            new DataContractJsonSerializer(entry.GetType()).WriteObject(stream2, entry);
 
                         stream2.WriteTo(output.BaseStream);
 

@@ -1,5 +1,5 @@
 // The SQL Server stand-in's database: in-memory tables and the eNICQ stored procedures over them,
-// each written from what its callers send and read (shared/hosts.md lists them).
+// each written from what its callers in the libraries send and read.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
