@@ -1,8 +1,10 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Resources;
 using BusinessRulesLibrary;
 using E6Validator.Model;
 using obvaRix.Models;
@@ -29,6 +31,14 @@ namespace EnicqTests
             Assert.Equal(15, RulesController.FieldDefinitions[DateTime.Now.Year].Count);
             Assert.Equal("Yes", result.ValueSets.Single().Description);
             Assert.Equal("VT", StartupProtocol.States.Single().StateAbbreviation);
+        }
+
+        [Fact]
+        public void TheWindowIsStoredWhereAppsStartupUriLooks()
+        {
+            // App.xaml's StartupUri="MainWindow.xaml" resolves from the assembly's root: /E6Validator;component/mainwindow.xaml
+            using (var reader = new ResourceReader(typeof(StartupProtocol).Assembly.GetManifestResourceStream("E6Validator.g.resources")))
+                Assert.Contains("mainwindow.baml", reader.Cast<DictionaryEntry>().Select(entry => (string)entry.Key));
         }
 
         [Fact]
