@@ -341,10 +341,13 @@ namespace obdaZa
     {
         [DataMember]
         public string Memo { get; set; }
+
         [DataMember]
         public string EventLogType { get; set; }
+
         [DataMember]
         public int ElrirelInfantId { get; set; }
+
         [DataMember]
         public int UserId { get; set; }
 
