@@ -106,6 +106,12 @@ namespace EnicqTests
             Assert.Throws<Exception>(() => read.CertValid(CertificationType.RSV34, 2025));
             Assert.False(new E6Center().CertValid(CertificationType.RSV34, 2025));
 
+            // the full-details constructor keeps the name; DataRow keeps a column for each value, a key or none
+            var full = new E6Center(14, "Center B", "Bob", "", "", 78, false, "db-guid", "");
+            Assert.Equal("Center B", full.CenterName);
+            Assert.Equal(new object[] { 14, "Center B", "Bob", "", "", 78L, false, false, null, null, null, full.LicenseKey.Key, 0, false, false }, full.DataRow());
+            Assert.Null(new E6Center().DataRow()[11]);
+
             // a center the database does not hold
             var missing = new E6Center(99);
             Assert.Equal(0, missing.CenterId);

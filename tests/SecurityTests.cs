@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using System.Web;
 using Elrirel;
 using garbeRex;
@@ -38,11 +39,16 @@ namespace EnicqTests
             Assert.Equal(12, parsed.ParsedCenterId);
             Assert.Equal("db-guid", parsed.ParsedDbGuid);
 
-            var record = new RecordAuthToken("secret", "\"" + new RecordAuthToken("secret", 12, "db-guid", true).Token + "\"");
+            var made = new RecordAuthToken("secret", 12, "db-guid", true);
+            Assert.True(made.ParsedLocalPhiFlag);
+            var record = new RecordAuthToken("secret", "\"" + made.Token + "\"");
             Assert.Equal(12, record.ParsedCenterId);
             Assert.True(record.ParsedLocalPhiFlag);
 
             Assert.ThrowsAny<CryptographicException>(() => new CenterAuthToken("other key", center.Token));
+
+            // threads encrypting at once, each with its own passphrase
+            Parallel.For(0, 2000, i => Assert.Equal("text " + i, EnicqEncryptor.DecryptString("key " + i, EnicqEncryptor.EncryptString("key " + i, "text " + i))));
         }
 
         [Fact]

@@ -373,7 +373,7 @@ namespace obvaRix
 
                             foreach (var schemaChange in sqlSchemaChanges.OrderBy(f => f.MajorRev).ThenBy(f => f.MinorRev).ThenBy(f => f.PointRev).ThenBy(f => f.SortOrder))
                             {
-                                foreach (var query in schemaChange.Query.Replace("\r", " ").Replace("\n", Environment.NewLine).Replace("\t", " ").Split(new[] { "GO", "Go" }, StringSplitOptions.None))
+                                foreach (var query in System.Text.RegularExpressions.Regex.Split(schemaChange.Query.Replace("\r", " ").Replace("\n", Environment.NewLine).Replace("\t", " "), @"^\s*GO\s*$", System.Text.RegularExpressions.RegexOptions.Multiline | System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                                 {
                                     if (!string.IsNullOrEmpty(query))
                                     {

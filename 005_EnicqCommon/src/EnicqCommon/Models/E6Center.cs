@@ -83,6 +83,7 @@ namespace obvaRix.Models
             : this()
         {
             CenterId = centerId;
+            CenterName = centerName;
             AccountManager = accountManager;
             AccountManagerPhone = accountManagerPhone;
             AccountManagerEmail = accountManagerEmail;
@@ -172,13 +173,13 @@ namespace obvaRix.Models
                                       MrnMask,
                                       ActiveDirectoryAdminGroup,
                                       ActiveDirectoryUserGroup,
-                                      LicenseKey.Key,
+                                      LicenseKey?.Key,
                                       MaxElrirelId,
                                       IsLocallyInactive,
                                       SubmissionInactive
                                   };
 
-            return p1.Union(p2).ToArray();
+            return p1.Concat(p2).ToArray();
         }
 
         public bool SaveServiceData()

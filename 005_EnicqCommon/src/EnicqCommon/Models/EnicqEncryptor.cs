@@ -20,8 +20,11 @@ namespace obvaRix.Models
 
         public static string EncryptString(string passPhrase, string clearTextString)
         {
-            Crypt.EncryptionPassphrase = passPhrase;
-            return Crypt.Encrypt(clearTextString);
+            lock (Crypt)
+            {
+                Crypt.EncryptionPassphrase = passPhrase;
+                return Crypt.Encrypt(clearTextString);
+            }
         }
 
         public static string DecryptString(string passPhrase, string encryptedString)
@@ -29,8 +32,11 @@ namespace obvaRix.Models
             // Auto-clean dirty keys
             encryptedString = encryptedString.Replace("\"", "");
 
-            Crypt.EncryptionPassphrase = passPhrase;
-            return Crypt.Decrypt(encryptedString);
+            lock (Crypt)
+            {
+                Crypt.EncryptionPassphrase = passPhrase;
+                return Crypt.Decrypt(encryptedString);
+            }
         }
     }
 }

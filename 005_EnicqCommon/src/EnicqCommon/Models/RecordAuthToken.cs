@@ -17,6 +17,7 @@ namespace obvaRix.Models
         {
             ParsedCenterId = centerId;
             ParsedDbGuid = dbGuid;
+            ParsedLocalPhiFlag = localPhiEnabled;
 
             var combinedToken = centerId
                                 + "|"
