@@ -69,6 +69,36 @@ namespace EnicqTests
             Assert.Equal(DataTypeOption.Integer, bwgt.DataType);
             Assert.Equal(Elrirel.CertificationType.RSV34, bwgt.CertType);
             Assert.Equal(new[] { 50 }, bwgt.GetDependentFieldsByErrorCode.Keys);
+            // a field that another field's lock interaction reads lists it among its lock dependents
+            Assert.Equal(new[] { "MEDICALRECORDNUMBER" }, RulesController.GetBusinessFieldDefinitionByFieldName("PHIDATA").LockInteractionFieldsDependentOnMe);
+            // a field without formulas calculates no value
+            Assert.Null(bwgt.Value(new Dictionary<string, FieldData>()));
+        }
+
+        [Fact]
+        public void DateCalculationsAndDateRangesOnBlankDates()
+        {
+            var fields = new Dictionary<string, FieldData> { ["BDATE"] = new FieldData("BDATE", "2026-01-05"), ["DDATE"] = new FieldData("DDATE", ""), ["DAYS"] = new FieldData("DAYS", "5") };
+            var withoutDdate = new Dictionary<string, FieldData> { ["BDATE"] = fields["BDATE"] };
+
+            // a blank date counts as a missing one
+            var diff = new ResultDateDiff { DatePart = DatePartOption.Day, Field1 = "BDATE", Field2 = "DDATE" };
+            Assert.Equal(diff.Value(withoutDdate), diff.Value(fields));
+            var add = new ResultDateAdd { DatePart = DatePartOption.Day, FieldName = "DDATE", Number = 1 };
+            Assert.Equal(add.Value(withoutDdate), add.Value(fields));
+            var part = new ResultDatePart { DatePart = DatePartOption.Year, FieldName = "DDATE" };
+            Assert.Equal(part.Value(withoutDdate), part.Value(fields));
+            Assert.False(new DateRangeValue { MaxValue = new DateTime(2030, 1, 1) }.Match("", fields));
+
+            // the days to add come from the value field, none when it is blank, else from the rule
+            add = new ResultDateAdd { DatePart = DatePartOption.Day, FieldName = "BDATE", ValueField = "DAYS", Number = 1 };
+            Assert.Equal(new DateTime(2026, 1, 10), add.Value(fields));
+            Assert.Equal(new DateTime(2026, 1, 6), add.Value(withoutDdate));
+            fields["DAYS"].Value = "";
+            Assert.Equal(new DateTime(2026, 1, 5), add.Value(fields));
+
+            // a result on a date part depends on that date
+            Assert.Equal(new[] { "DDATE" }, new Result { DatePart = part }.GetDependentFields(new HashSet<string>()));
         }
 
         [Fact]

@@ -122,6 +122,12 @@ namespace EnicqTests
             Assert.Equal(new[] { "1 BWGT 1 E BIRTH WEIGHT is out of range", "2 NoErrors 0 0 No Errors" }, errors);
             var forms = db.Table("FormStatus").Select(r => r["ID"] + " " + r["RECSTAT"] + " " + r["BRVersion"]).ToList();
             Assert.Equal(new[] { "1 E " + InfantRecord.Version, "2 C " + InfantRecord.Version }, forms);
+
+            // a record whose data holds no PHIDATA: its PHI field's error (the blank MRN) is left out, the others are saved
+            InfantRecord noPhiData = RulesTests.Record("ID=3", "MEDICALRECORDNUMBER=", "BWGT=300");
+            noPhiData.RecordData.Remove("PHIDATA");
+            new InfantRecords { noPhiData }.SaveInfantErrors();
+            Assert.Equal("3 BWGT 1 E BIRTH WEIGHT is out of range", db.Table("InfantErrors").Where(r => (string)r["ID"] == "3").Select(r => r["ID"] + " " + r["FieldName"] + " " + r["ErrorNumber"] + " " + r["ErrorType"] + " " + r["ErrorMessage"]).Single());
         }
     }
 }

@@ -21,8 +21,7 @@ namespace BusinessRulesLibrary {
         public override bool Match(object value, Dictionary<string, FieldData> fieldList) {
             System.DateTime dateTimeParse;
 
-            System.DateTime.TryParse(value?.ToString(), out dateTimeParse);
-            return dateTimeParse >= MinValue && dateTimeParse <= MaxValue;
+            return System.DateTime.TryParse(value?.ToString(), out dateTimeParse) && dateTimeParse >= MinValue && dateTimeParse <= MaxValue;
         }
 
         public override string XmlElementName {

@@ -126,7 +126,7 @@ namespace BusinessRulesLibrary
                         BusinessFieldDefinition bfd = ((BusinessFieldDefinition)RulesController.FieldDefinitions[record.BirthYear][value.Key]);
                         if (bfd != null && bfd.CertType != CertificationType.NoCert)
                         {
-                            if (bfd.PhiField && record.RecordData["PHIDATA"].Value != "1")
+                            if (bfd.PhiField && (!record.RecordData.ContainsKey("PHIDATA") || record.RecordData["PHIDATA"].Value != "1"))
                             {
                                 continue;
                             }

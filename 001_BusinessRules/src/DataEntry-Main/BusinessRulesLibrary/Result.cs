@@ -152,6 +152,11 @@ namespace BusinessRulesLibrary
                 fieldset = Field.GetDependentFields(fieldset);
             }
 
+            if (DatePart != null)
+            {
+                fieldset = DatePart.GetDependentFields(fieldset);
+            }
+
             if (DateAdd != null)
             {
                 fieldset = DateAdd.GetDependentFields(fieldset);

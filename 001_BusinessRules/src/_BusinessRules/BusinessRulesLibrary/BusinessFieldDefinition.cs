@@ -186,7 +186,7 @@ namespace BusinessRulesLibrary
         
         public object Value(Dictionary<string, FieldData> fieldList)
         {
-            foreach (var formula in Formulas)
+            foreach (var formula in Formulas ?? Enumerable.Empty<Formula>())
             {
                 var calculatedValue = formula.Value(fieldList);
                 if (string.IsNullOrEmpty(calculatedValue?.ToString()))

@@ -55,7 +55,7 @@ namespace BusinessRulesLibrary
                     // Then see if they have locking interactions
                     if (otherField.GetLockInteractionDependentFields().Contains(fieldDefinition.FieldName))
                     {
-                        fieldDefinition.BusinessFieldsDependentOnMe.Add(otherField.FieldName);
+                        fieldDefinition.LockInteractionFieldsDependentOnMe.Add(otherField.FieldName);
                     }
                     // Then see if they have hide interactions
                     if (otherField.GetHideInteractionDependentFields().Contains(fieldDefinition.FieldName))

@@ -24,16 +24,18 @@ namespace BusinessRulesLibrary
         public DateTime Value(Dictionary<string, FieldData> fieldList)
         {
             var dateValue = DateTime.Parse("1907-07-07");
-            if (fieldList.ContainsKey(FieldName)) DateTime.TryParse(fieldList[FieldName].Value, out dateValue);
+            DateTime parsed;
+            if (fieldList.ContainsKey(FieldName) && DateTime.TryParse(fieldList[FieldName].Value, out parsed)) dateValue = parsed;
 
-            if (!string.IsNullOrEmpty(ValueField) && fieldList.ContainsKey(ValueField)) Number = fieldList[ValueField].Value == null ? 0 : int.Parse(fieldList[ValueField].Value);
+            var number = Number;
+            if (!string.IsNullOrEmpty(ValueField) && fieldList.ContainsKey(ValueField)) number = string.IsNullOrEmpty(fieldList[ValueField].Value) ? 0 : int.Parse(fieldList[ValueField].Value);
 
             switch (DatePart)
             {
                 case DatePartOption.Year:
-                    return dateValue.AddYears(Number);
+                    return dateValue.AddYears(number);
                 case DatePartOption.Day:
-                    return dateValue.AddDays(Number);
+                    return dateValue.AddDays(number);
                 default:
                     throw new ArgumentOutOfRangeException();
             }

@@ -29,8 +29,9 @@ namespace BusinessRulesLibrary
         {
             var dateValue1 = DateTime.Parse("1907-07-07");
             var dateValue2 = DateTime.Parse("1907-07-07");
-            if (fieldList.ContainsKey(Field1)) DateTime.TryParse(fieldList[Field1].Value, out dateValue1);
-            if (fieldList.ContainsKey(Field2)) DateTime.TryParse(fieldList[Field2].Value, out dateValue2);
+            DateTime parsed;
+            if (fieldList.ContainsKey(Field1) && DateTime.TryParse(fieldList[Field1].Value, out parsed)) dateValue1 = parsed;
+            if (fieldList.ContainsKey(Field2) && DateTime.TryParse(fieldList[Field2].Value, out parsed)) dateValue2 = parsed;
 
             switch (DatePart)
             {

@@ -20,7 +20,8 @@ namespace BusinessRulesLibrary
         public int Value(Dictionary<string, FieldData> fieldList)
         {
             var dateValue = DateTime.Parse("1907-07-07");
-            if (fieldList.ContainsKey(FieldName)) DateTime.TryParse(fieldList[FieldName].Value, out dateValue);
+            DateTime parsed;
+            if (fieldList.ContainsKey(FieldName) && DateTime.TryParse(fieldList[FieldName].Value, out parsed)) dateValue = parsed;
 
             switch (DatePart)
             {
