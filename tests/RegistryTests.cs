@@ -88,6 +88,12 @@ namespace EnicqTests
             Assert.Equal("", message);
             Assert.Empty(_db.Table("States"));
             Assert.Throws<ArgumentOutOfRangeException>(() => EnicqCommon.UpdateFromService("Hospitals", out message));
+
+            // a list that cannot be saved is recorded as an event and fails the update
+            Hosts.WriteConnectionFile(Hosts.SqlConnectionString(1));
+            elrirelEncryptedConnection.EncryptedXmlConfigurationManager.GetConfigurationManager(Hosts.ConnectionFilePath);
+            Assert.Throws<System.Data.SqlClient.SqlException>(() => EnicqCommon.UpdateCodes(_registry.ServicesUrl, out message));
+            Assert.StartsWith("Save to Database SQL Exception", (string)_db.Table("ElrirelEvents").Single()["EventMessage"]);
         }
 
         [Fact]

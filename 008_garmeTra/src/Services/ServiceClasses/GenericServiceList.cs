@@ -40,6 +40,7 @@ namespace garmeTra {
             catch (SqlException ex) {
 
                 ElrirelEvent.RecordEvent(this.GetType().ToString(), EventType.CompilerErrors, "Save to Database SQL Exception - " + ex, "");
+                throw;
             }
         }
 
