@@ -65,6 +65,7 @@ namespace EnicqTests
             // an empty database: it connects, but the lookups are missing
             Hosts.Sql();
             result = StartupProtocol.RunStartupProtocol();
+            Assert.False(result.RunEnicqFlag);
             Assert.Contains("could not be loaded from the database", result.StartupResultMessage);
             Assert.Contains("Birth Defect Codes", result.StartupResultMessage);
         }
@@ -81,8 +82,12 @@ namespace EnicqTests
             {
                 RulesTests.Record("ID=1", "MEDICALRECORDNUMBER=MRN1"),
                 RulesTests.Record("ID=2", "MEDICALRECORDNUMBER=MRN2"),
-                RulesTests.Record("ID=3", "MEDICALRECORDNUMBER=MRN1")
+                RulesTests.Record("ID=3", "MEDICALRECORDNUMBER=MRN1"),
+                RulesTests.Record("ID=4", "MEDICALRECORDNUMBER="),
+                RulesTests.Record("ID=5", "MEDICALRECORDNUMBER=")
             });
+            // a deleted record that holds no MRN
+            db.Table("InfantData").Add(new Row { ["CenterID"] = "12", ["ELRIRELInfantID"] = "6", ["FieldName"] = "DELETED", ["Value"] = "1" });
             // the data changes in the database after it was saved
             db.Table("InfantData").Single(r => (string)r["ELRIRELInfantID"] == "2" && (string)r["FieldName"] == "BWGT")["Value"] = "300";
             db.Table("BatchInfantErrors").Clear();
@@ -91,15 +96,15 @@ namespace EnicqTests
             List<E6Center> centers = Centers.CollectCenters();
             Assert.Equal(new[] { 12 }, centers.Select(c => c.CenterId));
             List<InfantRecord> records = ValidatorInfantRecordInterface.FetchAllInfantRecords(centers[0].CenterId);
-            Assert.Equal(3, records.Count);
+            Assert.Equal(6, records.Count);
             DataTable validated = ValidatorInfantRecordInterface.SaveInfantRecords(records, batchValidate: true);
 
-            Assert.Equal(new[] { "E", "E", "E" }, validated.Rows.Cast<DataRow>().Select(r => (string)r["RecordStatus"]));
+            Assert.Equal(new[] { "E", "E", "E", "I", "I", "C" }, validated.Rows.Cast<DataRow>().Select(r => (string)r["RecordStatus"]));
             Func<string, string> status = id => (string)db.Table("InfantData").Single(r => (string)r["ELRIRELInfantID"] == id && (string)r["FieldName"] == "RecordStatus")["Value"];
             Assert.Equal("E", status("2"));
             var errors = db.Table("BatchInfantErrors").Select(r => r["ID"] + ":" + r["FieldID"] + ":" + r["ErrorNumber"]).OrderBy(e => e).ToList();
-            // infant 2: BWGT (field 8) out of range; infants 1 and 3 share an MRN (field 6)
-            Assert.Equal(new[] { "1:6:-200", "2:8:1", "3:6:-200" }, errors);
+            // infant 2: BWGT (field 8) out of range; infants 1 and 3 share an MRN (field 6); 4 and 5 lack one, which is no duplicate
+            Assert.Equal(new[] { "1:6:-200", "2:8:1", "3:6:-200", "4:6:-1", "5:6:-1" }, errors);
         }
 
         [Fact]

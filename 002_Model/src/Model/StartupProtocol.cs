@@ -77,6 +77,7 @@ namespace E6Validator.Model
             if (Countries.Count == 0) errList.Add("Country Data");
             if (States.Count == 0) errList.Add("State Data");
             if (errList.Count <= 0) return;
+            StartupResult.RunEnicqFlag = false;
 
             var list = String.Join(Environment.NewLine, errList);
             _startupResult += Environment.NewLine + "The following codes could not be loaded from the database: " + Environment.NewLine + Environment.NewLine +

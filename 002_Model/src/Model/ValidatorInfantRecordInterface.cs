@@ -93,7 +93,7 @@ namespace E6Validator.Model
                 var dupMrnResult = CheckMrn(infantRecord);
                 if (String.IsNullOrEmpty(dupMrnResult))
                 {
-                    if (infantRecords.Count(inf => inf.RecordData.ContainsKey("MEDICALRECORDNUMBER") && inf.RecordData["MEDICALRECORDNUMBER"].Value == infantRecord.MRN)>1) infantRecord.RecordData["MEDICALRECORDNUMBER"].Errors.Add(-200);
+                    if (!String.IsNullOrEmpty(infantRecord.MRN) && infantRecords.Count(inf => inf.RecordData.ContainsKey("MEDICALRECORDNUMBER") && inf.RecordData["MEDICALRECORDNUMBER"].Value == infantRecord.MRN)>1) infantRecord.RecordData["MEDICALRECORDNUMBER"].Errors.Add(-200);
                 }
                 dt = infantRecord.RecordToSave(dt);
                 infantRecord.UpdateFieldValue("Saved", "1", false, false);

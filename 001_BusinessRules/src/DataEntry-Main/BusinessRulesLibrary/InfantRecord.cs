@@ -276,7 +276,7 @@ namespace BusinessRulesLibrary
             }
         }
 
-        public string MRN => RecordData["MEDICALRECORDNUMBER"].Value;
+        public string MRN => RecordData.ContainsKey("MEDICALRECORDNUMBER") ? RecordData["MEDICALRECORDNUMBER"].Value : null;
 
         public bool Deleted
         {
