@@ -5,6 +5,9 @@ using System.Data;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
+using System.Web;
+using System.Web.Security;
 using Elrirel;
 using Elrirel.Security.Models;
 using garmeTra;
@@ -172,6 +175,11 @@ namespace EnicqTests
             Assert.Contains("\"Memo\":\"Event to the file\"", text);
             Assert.Contains("\"EventLogType\":\"Logout\"", text);
             Assert.Contains("Web error to the file", text);
+
+            // threads logging at once through the one Lumberjack: each entry reaches the file
+            Parallel.For(0, 40, i => Assert.Equal("", lumberjack.Log(new ErrorLogEntry(8, "Thread " + i + ".", "Save", 3))));
+            text = File.ReadAllText(logFile);
+            Assert.All(Enumerable.Range(0, 40), i => Assert.Contains("Thread " + i + ".", text));
         }
 
         [Fact]
@@ -200,10 +208,30 @@ namespace EnicqTests
             Assert.Equal(1, read.EventId);
             Assert.Equal("Imported again", ElrirelEvent.GetElrirelEvent(1).EventMessage);
 
+            // the list of events, all or of one application
+            ElrirelEvent.RecordEvent("Other", EventType.Bug, "Other event");
+            Assert.Equal(new[] { "Imported again", "Other event" }, ObdaZa.GetEvents().Select(e => e.EventMessage));
+            Assert.Equal("Other event", ObdaZa.GetEvents(application: "Other").Single().EventMessage);
+
             string message = ElrirelEvent.BuildErrorMessage(new Exception("Boom"), new NameValueCollection { ["Center"] = "12" }).ToString();
             Assert.Contains(Environment.NewLine + "Center: 12", message);
             Assert.EndsWith("Exception Information" + Environment.NewLine + "Boom", message);
             Assert.StartsWith(Environment.NewLine + Environment.NewLine + "Exception Information", ElrirelEvent.BuildErrorMessage(new Exception("Boom"), null).ToString());
+
+            // a request whose login cookie cannot be read, in a domain that System.Web takes for a web application's
+            AppDomain web = AppDomain.CreateDomain("web", null, AppDomain.CurrentDomain.SetupInformation);
+            web.SetData(".appDomain", "*");
+            web.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
+            web.SetData(".appVPath", "/");
+            web.DoCallBack(EventOfARequestWithAnUnreadableLoginCookie);
+            AppDomain.Unload(web);
+        }
+
+        private static void EventOfARequestWithAnUnreadableLoginCookie()
+        {
+            HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/", ""), new HttpResponse(new StringWriter()));
+            HttpContext.Current.Request.Cookies.Add(new HttpCookie(FormsAuthentication.FormsCookieName, ""));
+            Assert.Contains("|[hidden]|", ElrirelEvent.CreateElrirelEvent().Cookies);
         }
 
         /// <summary>A caller's object kept through prcGetobdaZa and prcSaveobdaZa.</summary>

@@ -407,40 +407,43 @@ namespace obdaZa
         public string Log(AbstractLogEntry entry)
         {
             var returnErrorId = "";
-            try
+            lock (SyncRoot)
             {
-                Entries = new List<AbstractLogEntry>
+                try
                 {
-                    entry
-                };
-                using (var conn = Common.TryCreateConnection(_connectionString))
-                {
-                    if (entry.GetType() == typeof(ErrorLogEntry))
+                    Entries = new List<AbstractLogEntry>
                     {
-                        returnErrorId = Common.StoredProcedure(conn, "prcLogErrorMessage", CallType.ExecuteScalar, entry.ParamList().ToArray()).ToString();
-                    }
-                    else if (entry.GetType() == typeof(EventLogEntry))
+                        entry
+                    };
+                    using (var conn = Common.TryCreateConnection(_connectionString))
                     {
-                        Common.StoredProcedure(conn, "prcLogEvent", CallType.ExecuteScalar, entry.ParamList().ToArray());
-                    }
-                    else if (entry.GetType() == typeof(WebErrorLogEntry))
-                    {
-                        returnErrorId = Common.StoredProcedure(conn, "prcSaveobdaZa", CallType.ExecuteScalar, entry.ParamList().ToArray()).ToString();
-                    }
-                    else
-                    {
-                        throw new Exception("Log Entry Type Unknown");
+                        if (entry.GetType() == typeof(ErrorLogEntry))
+                        {
+                            returnErrorId = Common.StoredProcedure(conn, "prcLogErrorMessage", CallType.ExecuteScalar, entry.ParamList().ToArray()).ToString();
+                        }
+                        else if (entry.GetType() == typeof(EventLogEntry))
+                        {
+                            Common.StoredProcedure(conn, "prcLogEvent", CallType.ExecuteScalar, entry.ParamList().ToArray());
+                        }
+                        else if (entry.GetType() == typeof(WebErrorLogEntry))
+                        {
+                            returnErrorId = Common.StoredProcedure(conn, "prcSaveobdaZa", CallType.ExecuteScalar, entry.ParamList().ToArray()).ToString();
+                        }
+                        else
+                        {
+                            throw new Exception("Log Entry Type Unknown");
+                        }
                     }
                 }
-            }
-            catch (Exception e)
-            {
-                Entries.Add(new ErrorLogEntry(e, 2, entry.CenterId, entry.Login));
-                TryLogToFile();
-            }
-            finally
-            {
-                Entries = null;
+                catch (Exception e)
+                {
+                    Entries.Add(new ErrorLogEntry(e, 2, entry.CenterId, entry.Login));
+                    TryLogToFile();
+                }
+                finally
+                {
+                    Entries = null;
+                }
             }
             return returnErrorId;
         }

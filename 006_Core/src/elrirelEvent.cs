@@ -39,7 +39,12 @@ namespace obdaZa {
                         _cookies += "~" + cookie.Name + "|" + cookieValue + "|" + cookie.Expires + Environment.NewLine;
                         if (cookie.Name == FormsAuthentication.FormsCookieName)
                         {
-                            FormsAuthenticationTicket ticket = FormsAuthentication.Decrypt(cookie.Value);
+                            FormsAuthenticationTicket ticket = null;
+                            try {
+                                ticket = FormsAuthentication.Decrypt(cookie.Value);
+                            } catch (Exception) {
+                                // a malformed or stale cookie carries no user data
+                            }
                             if (ticket != null) {
                                 cookieData = new CookieData(ticket.UserData);
                             }

@@ -13,7 +13,7 @@ namespace obdaZa {
             
         }
         
-        public ObdaZa GetEvents(int elrirelEventId = -1, string application = "", DateTime startDateTime = new DateTime()) {
+        public static ObdaZa GetEvents(int elrirelEventId = -1, string application = "", DateTime startDateTime = new DateTime()) {
             ObdaZa list = new ObdaZa();
             list.FetchData(elrirelEventId, application, startDateTime);
             return list;
@@ -28,7 +28,7 @@ namespace obdaZa {
                     using (DataTable dt = (DataTable) Common.StoredProcedure(conn, "prcGetobdaZa", CallType.Fill,
                         new SqlParameter("@elrirelEventID", elrirelEventId),
                         new SqlParameter("@application", application),
-                        new SqlParameter("@startDateTime",startDateTime))) {
+                        new SqlParameter("@startDateTime", startDateTime == new DateTime() ? (DateTime)System.Data.SqlTypes.SqlDateTime.MinValue : startDateTime))) {
                         // add all of the events pulled from the database to the list
                         foreach (DataRow dr in dt.Rows) {
                             Add(ElrirelEvent.GetElrirelEvent(dr));
