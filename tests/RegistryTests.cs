@@ -32,6 +32,15 @@ namespace EnicqTests
             Assert.True(EnicqCommon.TestWebServices(_registry.ServicesUrl, out message), message);
         }
 
+        /// <summary>Runs calls while nothing answers at the registry's URLs, found while it was up.</summary>
+        private void WhileTheRegistryIsDown(Action calls)
+        {
+            ConnectToServices();
+            _registry.Stop();
+            try { calls(); }
+            finally { _registry.Start(_registry.Port); }
+        }
+
         [Fact]
         public void ServicesAreFoundAndTested()
         {
@@ -41,6 +50,11 @@ namespace EnicqTests
             Assert.Equal(_registry.ServicesUrl + "BirthDefectCodes", EnicqCommon.GetServiceUrl("Birth Defect Codes"));
             Assert.Equal("", EnicqCommon.GetServiceUrl("No Such Service"));
             Assert.True(EnicqCommon.TestSchemaService(out message));
+            WhileTheRegistryIsDown(() =>
+            {
+                Assert.False(EnicqCommon.TestSchemaService(out message));
+                Assert.Equal("Unable to find SqlSchema service. Service is down or not responding.", message);
+            });
 
             var services = new Services();
             Assert.True(services.TestWebService(_registry.ServicesUrl, null));
@@ -157,6 +171,7 @@ namespace EnicqTests
             Assert.Equal("{'ErrorCode':5}", _registry.Errors.Last());
 
             Assert.Equal("Test Center B", EnicqCommon.GetTestCenters()["901"]);
+            WhileTheRegistryIsDown(() => Assert.Throws<ServiceNotRespondingException>(() => EnicqCommon.GetTestCenters()));
         }
 
         [Fact]

@@ -117,7 +117,7 @@ namespace obvaRix
 
             string token = String.Format("{{'CenterId':'{0}','Token':'{1}'}}", centerId, encrypted);
             var response = ElrirelConnector.MakeRequest(GetServiceUrl("Add Center"), token, Proxy);
-            return response.StatusCode == HttpStatusCode.OK;
+            return response?.StatusCode == HttpStatusCode.OK;
         }
         public static string UpdateInstallType(int centerId, bool localInstall, EnicqLicenseKey key)
         {
@@ -125,7 +125,7 @@ namespace obvaRix
             string encrypted = EnicqEncryptor.EncryptString(key.ParsedKey, jsonRequestData);
             string token = String.Format("{{'CenterId':'{0}','Token':'{1}'}}", centerId, encrypted);
             var response = ElrirelConnector.MakeRequest(GetServiceUrl("Install Type"), token, Proxy);
-            if (response.StatusCode != HttpStatusCode.OK)
+            if (response?.StatusCode != HttpStatusCode.OK)
             {
                 return "";
             }
@@ -139,11 +139,15 @@ namespace obvaRix
 
             string token = String.Format("{{'CenterId':'{0}', 'Token':'{1}'}}", centerId, encrypted);
             var response = ElrirelConnector.MakeRequest(GetServiceUrl("Login Type"), token, Proxy);
-            return response.StatusCode == HttpStatusCode.OK;
+            return response?.StatusCode == HttpStatusCode.OK;
         }
         public static System.Collections.Generic.Dictionary<string, string> GetTestCenters()
         {
             var response = ElrirelConnector.MakeRequest(GetServiceUrl("Test Centers"), null, Proxy);
+            if (response == null)
+            {
+                throw new ServiceNotRespondingException("Test Centers", 0, ElrirelConnector.ReturnMessage);
+            }
             string returnvalue = quaraRia.RestfulInterface.StreamToString(response.GetResponseStream());
             return Serializer.Deserialize<System.Collections.Generic.Dictionary<string, string>>(returnvalue);
         }
@@ -301,6 +305,11 @@ namespace obvaRix
             if (!string.IsNullOrEmpty(schemaServiceUrl))
             {
                 var response = ElrirelConnector.MakeRequest(schemaServiceUrl, null, Proxy);
+                if (response == null)
+                {
+                    returnMessage = new ServiceNotRespondingException("SqlSchema", 0, ElrirelConnector.ReturnMessage).FriendlyMessage;
+                    return false;
+                }
                 string returnvalue = quaraRia.RestfulInterface.StreamToString(response.GetResponseStream());
 
                 bool returnValue = true;
@@ -351,6 +360,11 @@ namespace obvaRix
 
                 string token = String.Format("{{'CenterId':'{0}', 'Token':'{1}'}}", centerId, encrypted);
                 var response = ElrirelConnector.MakeRequest(schemaServiceUrl, token, Proxy);
+                if (response == null)
+                {
+                    returnMessage = new ServiceNotRespondingException("SqlSchema", 0, ElrirelConnector.ReturnMessage).FriendlyMessage;
+                    return false;
+                }
                 string returnvalue = quaraRia.RestfulInterface.StreamToString(response.GetResponseStream());
 
                 bool returnValue = true;
