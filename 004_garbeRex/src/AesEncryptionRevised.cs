@@ -32,8 +32,7 @@ namespace garbeRex
 
             if (plainText.Length > 0)
             {
-                if (SaltValue == null)
-                    InitializeSaltAndIv();
+                InitializeSaltAndIv();
 
                 byte[] textBytes = Encoding.GetBytes(plainText);
                 retVal = EncryptBytes(textBytes, 0);
@@ -46,7 +45,7 @@ namespace garbeRex
 
         private void InitializeSaltAndIv()
         {
-            var cipher = new RijndaelManaged { BlockSize = BlockSize };
+            var cipher = new RijndaelManaged { BlockSize = BlockSize, KeySize = KeySize };
 
             cipher.GenerateIV();
             cipher.GenerateKey();
