@@ -111,7 +111,7 @@ namespace BusinessRulesLibrary
                 {
                     includePhiData = RecordData["PHIDATA"].Value == "1" || enicq6;
                 }
-                var sawstat = false;
+                var sawBlank = false;
                 foreach (var fd in RecordData.Values.Where(f => f.Status == "B"))
                 {
                     BusinessFieldDefinition bfd = ((BusinessFieldDefinition)RulesController.FieldDefinitions[BirthYear][fd.Name]);
@@ -127,21 +127,21 @@ namespace BusinessRulesLibrary
                             continue;
                         }
 
-                        sawstat = true;
+                        sawBlank = true;
                     }
                 }
 
                 if (enicq6)
                 {
                     // There are still missing values, it is what is withheld
-                    if (sawstat)
+                    if (sawBlank)
                     {
                         return "I";
                     }
 
                     return IsStillInHouse() ? "S" : "C";
                 }
-                return sawstat ? IsStillInHouse() ? "S" : "I" : "C";
+                return sawBlank ? IsStillInHouse() ? "S" : "I" : "C";
             }
         }
 
@@ -474,9 +474,9 @@ namespace BusinessRulesLibrary
 
         public static bool ParentIsUnknown(string type, InfantRecord ir)
         {
-            var nasrg = ir.RecordData.ContainsKey("NECSURG") ? ir.RecordData["NECSURG"]?.Value : "-1";
-            var osrug = ir.RecordData.ContainsKey("OSURG") ? ir.RecordData["OSURG"]?.Value : "-1";
-            var pdaSrg = ir.RecordData.ContainsKey("PDASURG") ? ir.RecordData["PDASURG"]?.Value : "-1";
+            var necSurg = ir.RecordData.ContainsKey("NECSURG") ? ir.RecordData["NECSURG"]?.Value : "-1";
+            var oSurg = ir.RecordData.ContainsKey("OSURG") ? ir.RecordData["OSURG"]?.Value : "-1";
+            var pdaSurg = ir.RecordData.ContainsKey("PDASURG") ? ir.RecordData["PDASURG"]?.Value : "-1";
             switch (type)
             {
                 // Past 2017, NECSURG and OSURG have changed their option values for unknown to 9, but they were still checking
@@ -489,19 +489,19 @@ namespace BusinessRulesLibrary
                 // Published 2018.1 Statistical Guidelines introduced PDASURG 
                 case "SRG":
                     int value;
-                    int nasrgValue = int.TryParse(nasrg, out value) ? value : -1;
-                    int osrugValue = int.TryParse(osrug, out value) ? value : -1;
-                    int pdaSrgValue = int.TryParse(pdaSrg, out value) ? value : -1;
+                    int necSurgValue = int.TryParse(necSurg, out value) ? value : -1;
+                    int oSurgValue = int.TryParse(oSurg, out value) ? value : -1;
+                    int pdaSurgValue = int.TryParse(pdaSurg, out value) ? value : -1;
                     if (ir.BirthYear > 2017)
                     {
-                        return (nasrgValue == 9 && (osrugValue == 9 || osrugValue == 0) && (pdaSrgValue == 0 || pdaSrgValue == 1)) ||
-                               (nasrgValue == 9 && osrugValue == 9 && (pdaSrgValue == 0 || pdaSrgValue == 9)) || // Neonatal/Other surg = 9 and PDA = 0 or 9
-                               (nasrgValue == 0 && osrugValue == 0 && pdaSrgValue == 9); // Neonatal/Other surg = 0 and PDA = 9
+                        return (necSurgValue == 9 && (oSurgValue == 9 || oSurgValue == 0) && (pdaSurgValue == 0 || pdaSurgValue == 1)) ||
+                               (necSurgValue == 9 && oSurgValue == 9 && (pdaSurgValue == 0 || pdaSurgValue == 9)) || // Neonatal/Other surg = 9 and PDA = 0 or 9
+                               (necSurgValue == 0 && oSurgValue == 0 && pdaSurgValue == 9); // Neonatal/Other surg = 0 and PDA = 9
                     }
 
                     return
-                        ((nasrgValue == 9 || nasrgValue == 0) && osrugValue == 9) ||
-                        (nasrgValue == 9 && (osrugValue == 0 || osrugValue == 9));
+                        ((necSurgValue == 9 || necSurgValue == 0) && oSurgValue == 9) ||
+                        (necSurgValue == 9 && (oSurgValue == 0 || oSurgValue == 9));
 
                 // CMAL == Congenital malformation of anatomical origin Unknown or 9
                 case "BD":

@@ -314,16 +314,16 @@ namespace BusinessRulesLibrary
                     int checkLength = sortedDefinitions.Count;
                     foreach (BusinessFieldDefinition field in sortedDefinitions) //loop all field defs
                     {
-                        bool hasLuckySevens = true; // consider true until proven false
+                        bool dependenciesAdded = true; // consider true until proven false
                         foreach (var dependentField in field.GetDependentFields)
                         {
                             //if there exists another unadded field that this field depends on, don't add it yet
                             if (sortedDefinitions.Exists(f => f.FieldName == dependentField) && dependentField != field.FieldName)
                             {
-                                hasLuckySevens = false;
+                                dependenciesAdded = false;
                             }
                         }
-                        if (hasLuckySevens)
+                        if (dependenciesAdded)
                         {
                             orderedDictionary.Add(field.FieldName, field); //add this field
                         }

@@ -48,8 +48,8 @@ namespace garmeTra {
             HttpWebResponse response = ElrirelConnector.MakeRequest(serviceUrl, jsonData, webProxy);
             _restfulReturnMessage = ElrirelConnector.ReturnMessage;
             if (response != null) {
-                string xmlResults = RestfulInterface.StreamToString(response.GetResponseStream());
-                List<T> listData = Elrirel.Common.Serializer.Deserialize<List<T>>(xmlResults);
+                string jsonResults = RestfulInterface.StreamToString(response.GetResponseStream());
+                List<T> listData = Elrirel.Common.Serializer.Deserialize<List<T>>(jsonResults);
                 if (listData != null) {
                     AddRange(listData);
                 }

@@ -403,9 +403,9 @@ namespace obdaZa {
       
 
         internal static ElrirelEvent GetElrirelEvent(DataRow dr) {
-            ElrirelEvent type = new ElrirelEvent();
-            type.LoadData(dr);
-            return type;
+            ElrirelEvent elrirelEvent = new ElrirelEvent();
+            elrirelEvent.LoadData(dr);
+            return elrirelEvent;
         }
 
         /// <summary>
@@ -414,9 +414,9 @@ namespace obdaZa {
         /// <param name="id"></param>
         /// <returns>ElrirelEvent that was searched for</returns>
         public static ElrirelEvent GetElrirelEvent(int id) {
-            ElrirelEvent q = new ElrirelEvent();
-            q.FetchData(id);
-            return q.IsNew ? null : q;
+            ElrirelEvent elrirelEvent = new ElrirelEvent();
+            elrirelEvent.FetchData(id);
+            return elrirelEvent.IsNew ? null : elrirelEvent;
         }
 
         /// <summary>

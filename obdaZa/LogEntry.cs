@@ -29,10 +29,10 @@ namespace obdaZa
             get
             {
                 var ser = new DataContractJsonSerializer(GetType());
-                using (var stream2 = new MemoryStream())
+                using (var stream = new MemoryStream())
                 {
-                    ser.WriteObject(stream2, this);
-                    return stream2;
+                    ser.WriteObject(stream, this);
+                    return stream;
                 }
             }
         }
@@ -465,14 +465,14 @@ namespace obdaZa
                 }
                 using (var output = File.AppendText(path))
                 {
-                    using (var stream2 = new MemoryStream())
+                    using (var stream = new MemoryStream())
                     {
                         foreach (AbstractLogEntry entry in Entries)
-                            new DataContractJsonSerializer(entry.GetType()).WriteObject(stream2, entry);
+                            new DataContractJsonSerializer(entry.GetType()).WriteObject(stream, entry);
 
-                        stream2.WriteTo(output.BaseStream);
+                        stream.WriteTo(output.BaseStream);
 
-                        stream2.Close();
+                        stream.Close();
                     }
 
                     output.Close();

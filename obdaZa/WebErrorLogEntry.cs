@@ -77,9 +77,9 @@ namespace obdaZa
         /// <param name="message">error message to user and for SQL logging</param>
         /// <param name="eventDetails">programatic details, and exception messages.</param>
         /// <param name="occurences">count of how many time this event has occurred.</param>
-        /// <param name="centerNumber">The NO3 of the user involved (if any)</param>
+        /// <param name="centerNumber">The center of the user involved (if any)</param>
         /// <param name="nameId">The id of the logged user.</param>
-        /// <param name="userCenterId">The id off the NO3 that relates to the user on an org with multiple users.</param>
+        /// <param name="userCenterId">The id off the center that relates to the user on an org with multiple users.</param>
         /// <param name="subRoutine">Source of error message. -method name or page name.</param>
         /// <param name="severity">Severity six Enum values from none to critical severity</param>
         /// <param name="ip">computer IP address</param>

@@ -148,8 +148,8 @@ namespace obvaRix
             {
                 throw new ServiceNotRespondingException("Test Centers", 0, ElrirelConnector.ReturnMessage);
             }
-            string returnvalue = quaraRia.RestfulInterface.StreamToString(response.GetResponseStream());
-            return Serializer.Deserialize<System.Collections.Generic.Dictionary<string, string>>(returnvalue);
+            string responseText = quaraRia.RestfulInterface.StreamToString(response.GetResponseStream());
+            return Serializer.Deserialize<System.Collections.Generic.Dictionary<string, string>>(responseText);
         }
 
         public static E6Center CheckLicenseKey(string licenseKey)
@@ -310,7 +310,7 @@ namespace obvaRix
                     returnMessage = new ServiceNotRespondingException("SqlSchema", 0, ElrirelConnector.ReturnMessage).FriendlyMessage;
                     return false;
                 }
-                string returnvalue = quaraRia.RestfulInterface.StreamToString(response.GetResponseStream());
+                string responseText = quaraRia.RestfulInterface.StreamToString(response.GetResponseStream());
 
                 bool returnValue = true;
                 returnMessage = "";
@@ -320,14 +320,14 @@ namespace obvaRix
                         break;
 
                     case HttpStatusCode.NotFound:
-                        var exServiceNotResponding = new ServiceNotRespondingException("SqlSchema", (int)HttpStatusCode.NotFound, returnvalue);
+                        var exServiceNotResponding = new ServiceNotRespondingException("SqlSchema", (int)HttpStatusCode.NotFound, responseText);
                         returnMessage = exServiceNotResponding.FriendlyMessage;
                         returnValue = false;
                         break;
 
                     default:
                         returnValue = false;
-                        var exServiceError = new ServiceErrorException("SqlSchema", (int)response.StatusCode, returnvalue);
+                        var exServiceError = new ServiceErrorException("SqlSchema", (int)response.StatusCode, responseText);
                         returnMessage = exServiceError.FriendlyMessage;
                         break;
                 }
@@ -365,14 +365,14 @@ namespace obvaRix
                     returnMessage = new ServiceNotRespondingException("SqlSchema", 0, ElrirelConnector.ReturnMessage).FriendlyMessage;
                     return false;
                 }
-                string returnvalue = quaraRia.RestfulInterface.StreamToString(response.GetResponseStream());
+                string responseText = quaraRia.RestfulInterface.StreamToString(response.GetResponseStream());
 
                 bool returnValue = true;
                 returnMessage = "";
                 switch (response.StatusCode)
                 {
                     case HttpStatusCode.OK:
-                        var sqlSchemaChanges = Serializer.Deserialize<System.Collections.Generic.List<SqlSchemaChange>>(returnvalue);
+                        var sqlSchemaChanges = Serializer.Deserialize<System.Collections.Generic.List<SqlSchemaChange>>(responseText);
                         var cn = Elrirel.Common.TryCreateConnection(ConnectionString);
                         cn.Open();
                         try
@@ -415,14 +415,14 @@ namespace obvaRix
                         break;
 
                     case HttpStatusCode.NotFound:
-                        var exServiceNotResponding = new ServiceNotRespondingException("SqlSchema", (int)HttpStatusCode.NotFound, returnvalue);
+                        var exServiceNotResponding = new ServiceNotRespondingException("SqlSchema", (int)HttpStatusCode.NotFound, responseText);
                         returnMessage = exServiceNotResponding.FriendlyMessage;
                         returnValue = false;
                         break;
 
                     default:
                         returnValue = false;
-                        var exServiceError = new ServiceErrorException("SqlSchema", (int)response.StatusCode, returnvalue);
+                        var exServiceError = new ServiceErrorException("SqlSchema", (int)response.StatusCode, responseText);
                         returnMessage = exServiceError.FriendlyMessage;
                         break;
                 }

@@ -210,8 +210,8 @@ namespace EnicqTests
 
             // the list of events, all or of one application
             ElrirelEvent.RecordEvent("Other", EventType.Bug, "Other event");
-            Assert.Equal(new[] { "Imported again", "Other event" }, ObdaZa.GetEvents().Select(e => e.EventMessage));
-            Assert.Equal("Other event", ObdaZa.GetEvents(application: "Other").Single().EventMessage);
+            Assert.Equal(new[] { "Imported again", "Other event" }, ElrirelEvents.GetEvents().Select(e => e.EventMessage));
+            Assert.Equal("Other event", ElrirelEvents.GetEvents(application: "Other").Single().EventMessage);
 
             string message = ElrirelEvent.BuildErrorMessage(new Exception("Boom"), new NameValueCollection { ["Center"] = "12" }).ToString();
             Assert.Contains(Environment.NewLine + "Center: 12", message);

@@ -25,9 +25,9 @@ namespace E6Validator.Model
                 {
                     foreach (IDataRecord centerData in centerList)
                     {
-                        E6Center cent = new E6Center();
-                        cent.LoadData(centerData);
-                        retList.Add(cent);
+                        E6Center center = new E6Center();
+                        center.LoadData(centerData);
+                        retList.Add(center);
                     }
                 }
             }

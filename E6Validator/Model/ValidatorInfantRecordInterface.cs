@@ -58,8 +58,8 @@ namespace E6Validator.Model
                         var fieldName = (string)dataRow["FieldName"];
                         var fieldValue = ((string)Common.Nz(dataRow["Value"], "")).Trim();
                         var externalField = (bool)Common.Nz(dataRow["ExternalField"], false);
-                        var ovverridden = (bool)Common.Nz(dataRow["Overridden"], false);
-                        currRecord.UpdateFieldValue(fieldName, fieldValue, false, externalField: externalField, overridden: ovverridden);
+                        var overridden = (bool)Common.Nz(dataRow["Overridden"], false);
+                        currRecord.UpdateFieldValue(fieldName, fieldValue, false, externalField: externalField, overridden: overridden);
                         currInfantId = iId;
                         currCenterId = cId;
                     }
@@ -178,8 +178,8 @@ namespace E6Validator.Model
                 if (mrn.Length <= 50)
                 {
                     var cn = Common.TryCreateConnection(EnicqCommon.ConnectionString);
-                    var dt = (int)Common.StoredProcedure(cn, "prcCheckMRN", CallType.ExecuteScalar, new[] { new SqlParameter("Center", centerId), new SqlParameter("MRN", mrn), new SqlParameter("ID", infantId) });
-                    if (dt > 0)
+                    var mrnCount = (int)Common.StoredProcedure(cn, "prcCheckMRN", CallType.ExecuteScalar, new[] { new SqlParameter("Center", centerId), new SqlParameter("MRN", mrn), new SqlParameter("ID", infantId) });
+                    if (mrnCount > 0)
                     {
                         returnValue = "The MRN entered has already been used";
                         return returnValue;

@@ -8,13 +8,13 @@ namespace obdaZa {
     /// <summary>
     /// Holds a collection of Events, pulled from the database by list.
     /// </summary>
-    public class ObdaZa : List<ElrirelEvent> {
-        private ObdaZa() {
+    public class ElrirelEvents : List<ElrirelEvent> {
+        private ElrirelEvents() {
             
         }
         
-        public static ObdaZa GetEvents(int elrirelEventId = -1, string application = "", DateTime startDateTime = new DateTime()) {
-            ObdaZa list = new ObdaZa();
+        public static ElrirelEvents GetEvents(int elrirelEventId = -1, string application = "", DateTime startDateTime = new DateTime()) {
+            ElrirelEvents list = new ElrirelEvents();
             list.FetchData(elrirelEventId, application, startDateTime);
             return list;
         }
