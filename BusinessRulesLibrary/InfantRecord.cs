@@ -294,9 +294,9 @@ namespace BusinessRulesLibrary
                 return;
             }
 
-            foreach (var column in row.Table.Columns)
+            foreach (DataColumn column in row.Table.Columns)
             {
-                RecordData.Add(((DataColumn)column).ColumnName, new FieldData { Name = ((DataColumn)column).ColumnName, Value = row[((DataColumn)column).ColumnName].ToString() });
+                RecordData.Add(column.ColumnName, new FieldData { Name = column.ColumnName, Value = row[column.ColumnName].ToString() });
             }
 
             ValidateRecord(false);

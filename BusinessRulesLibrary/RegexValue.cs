@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Globalization;
 using System.Text.RegularExpressions;
 using garmeTra;
 
@@ -9,8 +8,8 @@ namespace BusinessRulesLibrary
     {
         public override bool Match(object value, Dictionary<string, FieldData> fieldList)
         {
-            var outValue = FieldDefinition.ConvertDataTypeToString(value, (CultureInfo)null);
-            var matchValue = FieldDefinition.ConvertDataTypeToString(Value, (CultureInfo)null);
+            var outValue = FieldDefinition.ConvertDataTypeToString(value, null);
+            var matchValue = FieldDefinition.ConvertDataTypeToString(Value, null);
             return value != null && Regex.IsMatch(outValue, matchValue, RegexOptions.IgnoreCase);
         }
 

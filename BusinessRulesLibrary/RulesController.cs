@@ -265,7 +265,7 @@ namespace BusinessRulesLibrary
                 BusinessFieldDefinition originalField = (BusinessFieldDefinition) FieldDefinitions[ir.BirthYear][kvp.Key];
                 if (originalField == null)
                     continue; // Skip fields not in FieldDefinitions
-                if ((BusinessFieldDefinition)FieldDefinitions[testRecord.BirthYear][kvp.Key] == null && !String.IsNullOrEmpty(field.Value))
+                if (FieldDefinitions[testRecord.BirthYear][kvp.Key] == null && !String.IsNullOrEmpty(field.Value))
                 {
                     fields.Add(originalField);
                 }

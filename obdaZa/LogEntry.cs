@@ -304,12 +304,10 @@ namespace obdaZa
             var dbGuidString = DbGuid;
             if (string.IsNullOrEmpty(DbGuid))
             {
-                var guid = Guid.Empty;
-                dbGuidString = guid.ToString();
+                dbGuidString = Guid.Empty.ToString();
             }
 
-            var parms =
-                new List<SqlParameter>
+            return new List<SqlParameter>
                 {
                     new SqlParameter("@CenterId", CenterId),
                     new SqlParameter("@Login", Login ?? ""),
@@ -331,7 +329,6 @@ namespace obdaZa
                     new SqlParameter("@InfantId", InfantId),
                     new SqlParameter("@SqlErrorCode", SqlErrorCode)
                 };
-            return parms;
         }
     }
 
@@ -362,8 +359,7 @@ namespace obdaZa
 
         internal override List<SqlParameter> ParamList()
         {
-            var parms =
-                new List<SqlParameter>
+            return new List<SqlParameter>
                 {
                     new SqlParameter("@CenterID", CenterId),
                     new SqlParameter("@UserID", UserId),
@@ -371,7 +367,6 @@ namespace obdaZa
                     new SqlParameter("@EventLogType", EventLogType),
                     new SqlParameter("@Memo", Memo)
                 };
-            return parms;
         }
     }
     public sealed class Lumberjack
@@ -456,9 +451,8 @@ namespace obdaZa
                 var elrirelFileDir = "ELRIREL";
                 var elrirelFileApp = AppDomain.CurrentDomain.FriendlyName;
                 var elrirelFileSeperator = "_";
-                string directory;
                 var path = Path.Combine(allAppData, elrirelFileDir, elrirelFileApp + elrirelFileSeperator + DateTime.Now.Date.ToString("yyyy-MM-dd") + ".log");
-                directory = Path.GetDirectoryName(path);
+                var directory = Path.GetDirectoryName(path);
                 if (!Directory.Exists(directory) && !String.IsNullOrEmpty(directory))
                 {
                     Directory.CreateDirectory(directory);

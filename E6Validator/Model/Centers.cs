@@ -17,8 +17,7 @@ namespace E6Validator.Model
         {
             var cn = Common.TryCreateConnection(EnicqCommon.ConnectionString);
             var retList = new List<E6Center>();
-            SqlParameter parm = new SqlParameter("@centerId", -1);
-            SqlParameter[] parms = { parm };
+            SqlParameter[] parms = { new SqlParameter("@centerId", -1) };
             using (var centerList = (SqlDataReader)Common.StoredProcedure(cn, "prcGetCenterInfo", CallType.ExecuteReader, parms))
             {
                 if (centerList.HasRows)

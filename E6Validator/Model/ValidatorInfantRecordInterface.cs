@@ -97,12 +97,11 @@ namespace E6Validator.Model
                 }
                 dt = infantRecord.RecordToSave(dt);
                 infantRecord.UpdateFieldValue("Saved", "1", false, false);
-                List<SqlParameter> p = new List<SqlParameter> { new SqlParameter("@InfantData", dt) };
                 try
                 {
                     using (var cn = Common.TryCreateConnection(EnicqCommon.ConnectionString))
                     {
-                        var errors = (DataTable)Common.StoredProcedure(cn, "dbo.prcUpdateInfantData", CallType.ExecuteDataTable, p.ToArray());
+                        var errors = (DataTable)Common.StoredProcedure(cn, "dbo.prcUpdateInfantData", CallType.ExecuteDataTable, new[] { new SqlParameter("@InfantData", dt) });
 
                         if (validatedData.Columns.Count == 0) validatedData = errors.Copy();
                         else

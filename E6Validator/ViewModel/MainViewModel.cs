@@ -57,9 +57,8 @@ namespace E6Validator.ViewModel
                 foreach (var center in centers)
                 {
                     var records = ValidatorInfantRecordInterface.FetchAllInfantRecords(center.CenterId);
-                    int recordCount = records.Count;
                     //if there is only one record build a list of the minimum data field definitions for the year of the record
-                    if (recordCount == 1)
+                    if (records.Count == 1)
                     {
                         int year = Convert.ToInt32(records[0].RecordData["CURRENTYEAR"].Value);
                         var fieldList = RulesController.FieldDefinitions[year].Values.Cast<BusinessFieldDefinition>().Where(fielddef => fielddef.MinimumDataField);

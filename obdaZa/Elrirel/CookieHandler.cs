@@ -80,8 +80,7 @@ namespace Elrirel
                 byte[] jsonBytes = MachineKey.Unprotect(protectedBytes, cookiePath);
                 if (jsonBytes == null)
                     return null;
-                CookieData data = Serializer.Deserialize<CookieData>(Encoding.UTF8.GetString(jsonBytes));
-                return data;
+                return Serializer.Deserialize<CookieData>(Encoding.UTF8.GetString(jsonBytes));
             }
             catch (Exception)
             {

@@ -13,9 +13,10 @@ namespace obvaRix.Models
 
         public override SqlParameter[] SaveSqlParameters(DataTable dt)
         {
-            SqlParameter[] arParm = new SqlParameter[1];
-            arParm[0] = new SqlParameter("@FieldSets", dt);
-            return arParm;
+            return new[]
+            {
+                new SqlParameter("@FieldSets", dt)
+            };
         }
 
         public override string RetrieveStoredProcedure
