@@ -190,7 +190,7 @@ namespace BusinessRulesLibrary
 
                 string[] exceptionalSihCenter = { "SIHTHISCENTER", "SIHOTHERCENTER" };
 
-                foreach (var bfd in RulesController.FieldDefinitions[BirthYear].Values.Cast<BusinessFieldDefinition>().Where(d => d.StartYear <= BirthYear && d.EndYear >= BirthYear && d.CertType > 0 && (phiData || !d.PhiField)))
+                foreach (var bfd in RulesController.FieldDefinitions[BirthYear].Values.Cast<BusinessFieldDefinition>().Where(d => d.StartYear <= BirthYear && d.EndYear >= BirthYear && d.CertType > CertificationType.None && (phiData || !d.PhiField)))
                 {
                     if (RecordData.ContainsKey(bfd.FieldName))
                     {
@@ -224,7 +224,7 @@ namespace BusinessRulesLibrary
                     "DFD", "UDISP", "LOSTOT"
                 };
 
-                foreach (var bfd in RulesController.FieldDefinitions[BirthYear].Values.Cast<BusinessFieldDefinition>().Where(d => d.StartYear <= BirthYear && d.EndYear >= BirthYear && d.CertType > 0 && (phiData || !d.PhiField)))
+                foreach (var bfd in RulesController.FieldDefinitions[BirthYear].Values.Cast<BusinessFieldDefinition>().Where(d => d.StartYear <= BirthYear && d.EndYear >= BirthYear && d.CertType > CertificationType.None && (phiData || !d.PhiField)))
                 {
                     if (RecordData.ContainsKey(bfd.FieldName))
                     {

@@ -244,7 +244,7 @@ namespace garmeTra {
             HelpText = (string) Elrirel.Common.Nz(dr["HelpText"],"");
             PhiField = (bool) Elrirel.Common.Nz(dr["PhiField"],false);
             MinimumDataField = (bool) Elrirel.Common.Nz(dr["MinimumDataField"],false);
-	        CertType = (CertificationType) Elrirel.Common.Nz(dr["CertType"],0);
+	        CertType = (CertificationType) Elrirel.Common.Nz(dr["CertType"], CertificationType.None);
 	        ToolTip = (string) Elrirel.Common.Nz(dr["ToolTip"],"");
         }
 

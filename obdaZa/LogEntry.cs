@@ -432,7 +432,7 @@ namespace obdaZa
                 }
                 catch (Exception e)
                 {
-                    Entries.Add(new ErrorLogEntry(e, 2, entry.CenterId, entry.Login));
+                    Entries.Add(new ErrorLogEntry(e, (int)Severity.Warning, entry.CenterId, entry.Login));
                     TryLogToFile();
                 }
                 finally
@@ -474,7 +474,7 @@ namespace obdaZa
             }
             catch (Exception e)
             {
-                Entries.Add(new ErrorLogEntry(e, 3, Entries[0].CenterId, Entries[0].Login));
+                Entries.Add(new ErrorLogEntry(e, (int)Severity.Error, Entries[0].CenterId, Entries[0].Login));
                 LastResortException();
             }
         }
