@@ -20,7 +20,7 @@ using Xunit;
 namespace EnicqTests
 {
     /// <summary>
-    /// Jobs 15, 16, 17, 19, 20, 21 and 23: the libraries' database calls through the SQL Server stand-in.
+    /// The libraries' database calls through the SQL Server stand-in.
     /// </summary>
     public class LibraryDatabaseTests
     {

@@ -18,7 +18,7 @@ using Xunit;
 namespace EnicqTests
 {
     /// <summary>
-    /// Jobs 5, 9, 10, 11, 12, 13 and 24: the registry's web services through its stand-in (and SQL Server's).
+    /// The registry's web services through its stand-in (and SQL Server's).
     /// </summary>
     public class RegistryTests
     {

@@ -11,7 +11,7 @@ using Xunit;
 namespace EnicqTests
 {
     /// <summary>
-    /// Jobs 3, 6 and 7: rules from the example's rules folder, one infant record validated with them.
+    /// Rules from the example's rules folder, one infant record validated with them.
     /// </summary>
     public class RulesTests
     {

@@ -13,7 +13,7 @@ using Xunit;
 namespace EnicqTests
 {
     /// <summary>
-    /// Jobs 17 (without the database), 18 and 22: licence keys, tokens, encryption helpers and cookies.
+    /// Licence keys, tokens, encryption helpers and cookies.
     /// </summary>
     public class SecurityTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 namespace EnicqTests
 {
     /// <summary>
-    /// Jobs 4 and 14 against the SQL Server stand-in.
+    /// Rules and codes from the database, and the SQL connection test, against the SQL Server stand-in.
     /// </summary>
     public class SqlTests
     {

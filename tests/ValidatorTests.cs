@@ -14,7 +14,7 @@ using Xunit;
 namespace EnicqTests
 {
     /// <summary>
-    /// Jobs 1, 2 and 8: E6Validator's start-up and validation through the SQL Server stand-in.
+    /// E6Validator's start-up and validation through the SQL Server stand-in.
     /// </summary>
     public class ValidatorTests
     {
