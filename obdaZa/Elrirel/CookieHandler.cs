@@ -32,7 +32,7 @@ namespace Elrirel
     /// </summary>
     public class CookieHandler
     {
-        private const string cookiePath = "VONsCookie";
+        private const string cookieName = "VONsCookie";
 
         private static JavaScriptSerializer _serializer;
 
@@ -53,8 +53,8 @@ namespace Elrirel
         public void CreateCookie(ref HttpContext context, CookieData cookieData)
         {
             string json = Serializer.Serialize(cookieData);
-            byte[] protectedBytes = MachineKey.Protect(Encoding.UTF8.GetBytes(json), cookiePath);
-            var cookie = new HttpCookie(cookiePath)
+            byte[] protectedBytes = MachineKey.Protect(Encoding.UTF8.GetBytes(json), cookieName);
+            var cookie = new HttpCookie(cookieName)
             {
                 Expires = DateTime.Now.AddMinutes(30.0),
                 Value = HttpServerUtility.UrlTokenEncode(protectedBytes)
@@ -67,7 +67,7 @@ namespace Elrirel
         /// </summary>
         public CookieData ReconstituteData(HttpContext context)
         {
-            var cookie = context.Request.Cookies[cookiePath];
+            var cookie = context.Request.Cookies[cookieName];
 
             if (string.IsNullOrEmpty(cookie?.Value))
                 return null;
@@ -77,7 +77,7 @@ namespace Elrirel
                 byte[] protectedBytes = HttpServerUtility.UrlTokenDecode(cookie.Value);
                 if (protectedBytes == null)
                     return null;
-                byte[] jsonBytes = MachineKey.Unprotect(protectedBytes, cookiePath);
+                byte[] jsonBytes = MachineKey.Unprotect(protectedBytes, cookieName);
                 if (jsonBytes == null)
                     return null;
                 return Serializer.Deserialize<CookieData>(Encoding.UTF8.GetString(jsonBytes));
