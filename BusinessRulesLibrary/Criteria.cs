@@ -22,7 +22,7 @@ namespace BusinessRulesLibrary
             }
 
             var anyFlagged = true;
-            foreach (var f in Fields)
+            foreach (var f in Fields ?? Enumerable.Empty<CriteriaField>())
             {
                 FieldData fieldToCompare = null;
                 if (fieldList.ContainsKey(f.FieldName))
@@ -88,7 +88,7 @@ namespace BusinessRulesLibrary
             {
                 xe.SetAttributeValue("Action", Action);
             }
-            foreach (var criteria in Fields)
+            foreach (var criteria in Fields ?? Enumerable.Empty<CriteriaField>())
             {
                 xe.Add(criteria.GetXml(ns));
             }

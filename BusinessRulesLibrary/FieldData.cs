@@ -78,7 +78,7 @@ namespace BusinessRulesLibrary {
                             return "D";
                         }
                     } else {
-                        hasError = errorCode == -1;
+                        hasError = hasError || errorCode == -1;
 
                         if (errorCode > 0) {
                             return "E";

@@ -374,7 +374,7 @@ namespace BusinessRulesLibrary
                     {
                         if (c.Action.Equals("Hide"))
                         {
-                            if (c.Fields.Exists(f => f.FieldName.Equals("BIRTHDEFECTCODES") ||
+                            if (c.Fields != null && c.Fields.Exists(f => f.FieldName.Equals("BIRTHDEFECTCODES") ||
                                                         f.FieldName.Equals("SURGERYCODES") ||
                                                         f.FieldName.Equals("EBSEPSCODES") ||
                                                         f.FieldName.Equals("LBPATHCODES") ||

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Xml.Linq;
 using BusinessRulesLibrary;
 using garmeTra;
 using Xunit;
@@ -152,6 +154,13 @@ namespace EnicqTests
             // unknown code, and a code outside the birth year
             Assert.Equal(new[] { 1 }, Record("SURG=1", "SURGCODE=S000").RecordData["SURGCODE"].Errors);
             Assert.Equal(new[] { 1 }, Record("SURG=1", "SURGCODE=S050").RecordData["SURGCODE"].Errors);
+
+            // a hide criteria without fields holds for any record, and is written back without fields
+            XNamespace ns = BusinessFieldDefinition.DefaultNamespace;
+            var transcode = (BusinessFieldDefinition)RulesController.FieldDefinitions[DateTime.Now.Year]["TRANSCODE"];
+            transcode.InteractionRules = new XElement(ns + "Interactions", new XElement(ns + "Criteria", new XAttribute("Action", "Hide")));
+            Assert.True(Record("FDISP=2").RecordData["TRANSCODE"].Hidden);
+            Assert.Equal(new XElement(ns + "Criteria", new XAttribute("Action", "Hide")).ToString(), transcode.InteractionRules.Elements().Single().ToString());
         }
 
         [Fact]
@@ -200,6 +209,12 @@ namespace EnicqTests
             record.RecordData["BWGT"].Errors.Add(12345);
             Assert.Equal("D", record.RecordData["BWGT"].Status);
             Assert.Equal("D", record.Status);
+
+            // without error messages, a required-field error is kept whatever error number follows it
+            typeof(RulesController).GetField("_infantErrorMessages", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            string status = new FieldData("BWGT", "1200", false, new HashSet<int> { -1, 0 }).Status;
+            RulesController.LoadFromXmlFiles(RulesFolder);
+            Assert.Equal("B", status);
         }
 
         [Fact]
