@@ -519,6 +519,7 @@ namespace obdaZa {
             _severity = (Severity) Common.Nz(dr["Severity"], Severity.None);
             _cookies = (string) Common.Nz(dr["cookies"], "");
             _userAgent = (string) Common.Nz(dr["UserAgent"], "");
+            _version = (string) Common.Nz(dr["Version"], "");
 
 
         }

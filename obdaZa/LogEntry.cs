@@ -29,17 +29,16 @@ namespace obdaZa
             get
             {
                 var ser = new DataContractJsonSerializer(GetType());
-                using (var stream = new MemoryStream())
-                {
-                    ser.WriteObject(stream, this);
-                    return stream;
-                }
+                var stream = new MemoryStream();
+                ser.WriteObject(stream, this);
+                stream.Position = 0;
+                return stream;
             }
         }
 
         public override string ToString()
         {
-            return Encoding.ASCII.GetString(SerialStream.ToArray());
+            return Encoding.UTF8.GetString(SerialStream.ToArray());
         }
     }
 
@@ -178,7 +177,7 @@ namespace obdaZa
 
         public ErrorLogEntry() { }
 
-        public ErrorLogEntry(int id, int centerId, string dbGuid, string errorMsg, string app, string subroutine, int errorCode, string errorDetails, string exceptionType, DateTime created, bool testMode, string sqlServerName, string sqlServerEdition, string sqlServerVersion, string dbCollationValue, string clientPcMachineName, string clientPcWindowsVersion, string clientCulture, bool activeDirectoryMode, string login, DateTime? submitted, DateTime? attemptedSubmissionDate, string additionalNotes, string applicationVersion, int errorCount, int severity, int? sqlErrorCode = null, int infantId = -1)
+        public ErrorLogEntry(int id, int centerId, string dbGuid, string errorMsg, string app, string subroutine, int errorCode, string errorDetails, string exceptionType, DateTime created, bool testMode, string sqlServerName, string sqlServerEdition, string sqlServerVersion, string sqlServerCollation, string dbCollationValue, string clientPcMachineName, string clientPcWindowsVersion, string clientCulture, bool activeDirectoryMode, string login, DateTime? submitted, DateTime? attemptedSubmissionDate, string additionalNotes, string applicationVersion, int errorCount, int severity, int? sqlErrorCode = null, int infantId = -1)
         {
             ErrorId = id;
             CenterId = centerId;
@@ -191,7 +190,7 @@ namespace obdaZa
             SqlServerName = sqlServerName;
             SqlServerEdition = sqlServerEdition;
             SqlServerVersion = sqlServerVersion;
-            SqlServerCollation = sqlServerVersion;
+            SqlServerCollation = sqlServerCollation;
             DbCollationValue = dbCollationValue;
             ClientPcMachineName = clientPcMachineName;
             ClientPcWindowsVersion = clientPcWindowsVersion;
@@ -393,7 +392,10 @@ namespace obdaZa
             // ReSharper disable once InconsistentlySynchronizedField
             lock (SyncRoot)
             {
-                _lumberjack = new Lumberjack(connstr);
+                if (_lumberjack == null)
+                {
+                    _lumberjack = new Lumberjack(connstr);
+                }
             }
 
             return _lumberjack;

@@ -119,13 +119,15 @@ namespace obdaZa
             this.Severity = severity;
 
             this.IpAddress = ip;
-            this.ClientPcWindowsVersion = os;
+            if (!string.IsNullOrEmpty(os))
+                this.ClientPcWindowsVersion = os;
             this.Url = url;
             this.Clr = clr;
             this.UserAgent = userAgent;
             this.LoggedUser = loggedUser;
             this.Cookies = cookies;
-            this.ClientPcMachineName = computer;
+            if (!string.IsNullOrEmpty(computer))
+                this.ClientPcMachineName = computer;
             this.CenterId = centerNumber;
             this.UserId = nameId;
             this.UserCenterId = userCenterId;

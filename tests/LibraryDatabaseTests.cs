@@ -149,6 +149,9 @@ namespace EnicqTests
             Assert.Equal("Disk full", db.Table("ErrorLog").Single()["ErrorMessage"]);
             Assert.Equal("ann", db.Table("EventLog").Single()["Memo"]);
             Assert.Equal((int)EventType.Bug, db.Table("ElrirelEvents").Single()["EventTypeID"]);
+            // a web entry made without an OS or computer keeps this machine's
+            Assert.Equal(Environment.OSVersion.ToString(), db.Table("ElrirelEvents").Single()["OS"]);
+            Assert.Equal(Environment.MachineName, db.Table("ElrirelEvents").Single()["Computer"]);
 
             SaveSetting("DBGuid", "db-guid");
             Exception thrown;
@@ -169,12 +172,20 @@ namespace EnicqTests
             Assert.Equal("", lumberjack.Log(new ErrorLogEntry(7, "Written to the file", "Save", 3)));
             Assert.Equal("", lumberjack.Log(new EventLogEntry("Logout", centerId: 12, memo: "Event to the file")));
             Assert.Equal("", lumberjack.Log(new WebErrorLogEntry("Web", EventType.Bug, "Web error to the file")));
+            Assert.Equal("", lumberjack.Log(new ErrorLogEntry(9, 12, "db-guid", "Full entry", "E6Validator", "Save", 9, "", "", DateTime.Now, false, "SQL1", "Express",
+                "15.00.2000", "Latin1_General_CI_AS", "SQL_Latin1_General_CP1_CI_AS", "PC1", "Windows", "en-US", false, "ann", null, null, "", "6.0", 1, 2)));
             string text = File.ReadAllText(logFile);
             Assert.Contains("Written to the file", text);
             Assert.Contains("\"ErrorCode\":7", text);
             Assert.Contains("\"Memo\":\"Event to the file\"", text);
             Assert.Contains("\"EventLogType\":\"Logout\"", text);
             Assert.Contains("Web error to the file", text);
+            Assert.Contains("\"SqlServerCollation\":\"Latin1_General_CI_AS\"", text);
+
+            // an entry as JSON: its stream reads from the start, its text keeps non-ASCII characters
+            var entry = new ErrorLogEntry(10, "Fehler: Größe");
+            Assert.Contains("Fehler: Größe", new StreamReader(entry.SerialStream).ReadToEnd());
+            Assert.Contains("Fehler: Größe", entry.ToString());
 
             // threads logging at once through the one Lumberjack: each entry reaches the file
             Parallel.For(0, 40, i => Assert.Equal("", lumberjack.Log(new ErrorLogEntry(8, "Thread " + i + ".", "Save", 3))));
@@ -187,7 +198,7 @@ namespace EnicqTests
         {
             Hosts.Sql();
             ElrirelEvent.RecordEvent("E6Validator", EventType.DataImport, "Imported", "3 infants", centerNumber: 12, nameId: 4, subRoutine: "Import",
-                ip: "10.0.0.9", computer: "PC1", severity: Severity.Warning);
+                ip: "10.0.0.9", computer: "PC1", version: "6.1.0", severity: Severity.Warning);
 
             ElrirelEvent read = ElrirelEvent.GetElrirelEvent(1);
             Assert.Equal("E6Validator", read.Application);
@@ -207,6 +218,7 @@ namespace EnicqTests
             read.Save();
             Assert.Equal(1, read.EventId);
             Assert.Equal("Imported again", ElrirelEvent.GetElrirelEvent(1).EventMessage);
+            Assert.Equal("6.1.0", ElrirelEvent.GetElrirelEvent(1).Version);
 
             // the list of events, all or of one application
             ElrirelEvent.RecordEvent("Other", EventType.Bug, "Other event");

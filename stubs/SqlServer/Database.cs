@@ -61,7 +61,7 @@ namespace SqlServerStandIn
 
         private const string CenterColumns = "CenterID:int,CenterName,AccountManager,AMPhone,AMEmail,BlindID:int,Active:bit,VDETEnabled:bit,MRNMask,ADAdminGroup,ADUserGroup,PhiEnabled:bit,LicenseKey,LocallyInactive:bit,SubmissionInactive:bit,LocalMaxId:int";
         private const string InfantDataColumns = "CenterID:int,ELRIRELInfantID:int,FieldName,Value,ExternalField:bit,Overridden:bit";
-        private const string EventColumns = "elrirelEventId:int,Application,Created:datetime,Updated:datetime,active:bit,NameID:int,UserCenterID:int,EventMessage,EventDetails,Occurences:int,IP,OS,Browser,ProgrammerNotes,AdditionalNotes,URL,CLR,hospNo:int,EventTypeID:int,LinkedEventID:int,Subroutine,Filename,Computer,LoggedUser,Severity:int,cookies,UserAgent";
+        private const string EventColumns = "elrirelEventId:int,Application,Created:datetime,Updated:datetime,active:bit,NameID:int,UserCenterID:int,EventMessage,EventDetails,Occurences:int,IP,OS,Browser,ProgrammerNotes,AdditionalNotes,URL,CLR,hospNo:int,EventTypeID:int,LinkedEventID:int,Subroutine,Filename,Computer,LoggedUser,Severity:int,cookies,UserAgent,Version";
 
         public Database()
         {
