@@ -37,7 +37,7 @@ namespace garmeTra {
         public virtual XElement BusinessRules { get; set; }
         public string BusinessRulesString
         {
-            get { return BusinessRules.ToString(); }
+            get { return BusinessRules?.ToString(); }
             set { BusinessRules = XElement.Parse(value); }
         }
 
@@ -45,7 +45,7 @@ namespace garmeTra {
         public virtual XElement InteractionRules { get; set; }
         public string InteractionRulesString
         {
-            get { return InteractionRules.ToString(); }
+            get { return InteractionRules?.ToString(); }
             set { InteractionRules = XElement.Parse(value); }
         }
 
@@ -53,7 +53,7 @@ namespace garmeTra {
         public virtual XElement CalculationRules { get; set; }
         public string CalculationRulesString
         {
-            get { return CalculationRules.ToString(); }
+            get { return CalculationRules?.ToString(); }
             set { CalculationRules = XElement.Parse(value); }
         }
 
@@ -251,7 +251,7 @@ namespace garmeTra {
         public object[] DataRow()
         {
             return new object[] { FieldName, Created.ToString("yyyy-MM-dd"),Updated.ToString("yyyy-MM-dd"),DisplayName.Trim(),
-                Description.Trim(), DataTypeString,ControlId,SetId,
+                Description?.Trim(), DataTypeString,ControlId,SetId,
                 StartYear,EndYear, BusinessRulesString, InteractionRulesString,CalculationRulesString,
                 ExternalSource, Destination, DisplayOrder, HelpText,PhiField, MinimumDataField,(int)CertType,ToolTip};
         }

@@ -17,9 +17,9 @@ namespace garmeTra {
             get { return _elrirelConnector ?? (_elrirelConnector = new ElrirelConnector()); }
         }
 
-        private static string _restfulReturnMessage;
+        private string _restfulReturnMessage;
         public string ResponseMessage { get { return _restfulReturnMessage; } }
-        private static HttpStatusCode _responseCode;
+        private HttpStatusCode _responseCode;
         public HttpStatusCode ResponseCode { get { return _responseCode; } }
 
         public abstract String RetrieveStoredProcedure { get; }

@@ -38,6 +38,7 @@ namespace garmeTra {
 
         public bool TestWebService(string serviceUrl, WebProxy webProxy)
         {
+            Clear();
             FetchDataFromWebService(serviceUrl, null, webProxy);
             return Count > 0;
         }

@@ -59,6 +59,7 @@ namespace EnicqTests
             var services = new Services();
             Assert.True(services.TestWebService(_registry.ServicesUrl, null));
             Assert.Equal(_registry.ServicesUrl + "ErrorSubmission", services.GetServiceUrl(ServiceNames.ErrorSubmission));
+            Assert.False(services.TestWebService(DeadUrl, null));
             Assert.False(new Services().TestWebService(DeadUrl, null));
 
             _db.Table("Services").Add(new Row { ["ServiceName"] = "Version", ["Active"] = true });
@@ -67,11 +68,11 @@ namespace EnicqTests
             Assert.False(Services.ServiceIsActive("Record"));
             Assert.False(Services.ServiceIsActive("Center"));
 
-            // a URL that answers with an empty list, one where nothing answers, one that answers no list
+            // a URL that answers with an empty list, one where nothing answers (no status, whatever an earlier list got), one that answers no list
             Assert.False(EnicqCommon.TestWebServices(_registry.ServicesUrl + "Version", out message));
             Assert.Equal("We were able to connect to ELRIREL but unable to find any active services.", message);
             Assert.False(EnicqCommon.TestWebServices(DeadUrl, out message));
-            Assert.Equal("We were able to connect to ELRIREL but unable to find any active services.", message);
+            Assert.StartsWith("We were unable to connect to ELRIREL or received a bad response.", message);
             Assert.False(EnicqCommon.TestWebServices(_registry.ServicesUrl + "Nothing", out message));
             Assert.StartsWith("We were unable to connect to ELRIREL or received a bad response.", message);
             Assert.Contains("(404) Not Found", message);

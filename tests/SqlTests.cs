@@ -1,9 +1,11 @@
 using System;
 using System.Data.SqlClient;
 using System.Linq;
+using System.Xml.Linq;
 using BusinessRulesLibrary;
 using garmeTra;
 using obvaRix;
+using SqlServerStandIn;
 using Xunit;
 
 namespace EnicqTests
@@ -16,7 +18,7 @@ namespace EnicqTests
         [Fact]
         public void RulesAndCodesLoadFromTheDatabaseAsSaved()
         {
-            Hosts.Sql();
+            Database db = Hosts.Sql();
             Hosts.SaveCodes();
 
             RulesController.LoadSurgeryCodesFromDatabase(Hosts.ConnectionString);
@@ -53,6 +55,14 @@ namespace EnicqTests
             Assert.Equal("10", record.RecordData["LOS"].Value);
             Assert.Equal(new[] { 50 }, record.RecordData["BWGT"].Errors);
             Assert.Equal(new[] { -1 }, record.RecordData["SURGDESC"].Errors);
+
+            // a definition without a description or rules is saved with none
+            var bare = new FieldDefinition();
+            bare.ParseXml(XElement.Parse("<Field><FieldName>NOTE</FieldName></Field>"), BusinessFieldDefinition.DefaultNamespace);
+            var definitions = new obvaRix.Models.FieldDefinitions { ConnectionString = Hosts.ConnectionString };
+            definitions.Add(bare);
+            definitions.SaveToDatabase();
+            Assert.Null(db.Table("FieldDefinitions").Single(r => (string)r["FieldName"] == "NOTE")["BusinessRules"]);
         }
 
         [Fact]
