@@ -116,8 +116,10 @@ namespace obvaRix
             string encrypted = EnicqEncryptor.EncryptString(key.ParsedKey, jsonRequestData);
 
             string token = String.Format("{{'CenterId':'{0}','Token':'{1}'}}", centerId, encrypted);
-            var response = ElrirelConnector.MakeRequest(GetServiceUrl("Add Center"), token, Proxy);
-            return response?.StatusCode == HttpStatusCode.OK;
+            using (var response = ElrirelConnector.MakeRequest(GetServiceUrl("Add Center"), token, Proxy))
+            {
+                return response?.StatusCode == HttpStatusCode.OK;
+            }
         }
         public static string UpdateInstallType(int centerId, bool localInstall, EnicqLicenseKey key)
         {
@@ -127,6 +129,7 @@ namespace obvaRix
             var response = ElrirelConnector.MakeRequest(GetServiceUrl("Install Type"), token, Proxy);
             if (response?.StatusCode != HttpStatusCode.OK)
             {
+                response?.Close();
                 return "";
             }
             string returnValue = quaraRia.RestfulInterface.StreamToString(response.GetResponseStream());
@@ -138,8 +141,10 @@ namespace obvaRix
             string encrypted = EnicqEncryptor.EncryptString(key.ParsedKey, jsonRequestData);
 
             string token = String.Format("{{'CenterId':'{0}', 'Token':'{1}'}}", centerId, encrypted);
-            var response = ElrirelConnector.MakeRequest(GetServiceUrl("Login Type"), token, Proxy);
-            return response?.StatusCode == HttpStatusCode.OK;
+            using (var response = ElrirelConnector.MakeRequest(GetServiceUrl("Login Type"), token, Proxy))
+            {
+                return response?.StatusCode == HttpStatusCode.OK;
+            }
         }
         public static System.Collections.Generic.Dictionary<string, string> GetTestCenters()
         {
@@ -403,7 +408,6 @@ namespace obvaRix
                         {
                             returnValue = false;
                             returnMessage = "Database Sql Schema Update failed for the following reason: " + Environment.NewLine + Environment.NewLine + FriendlySqlErrorMessages(sqlex);
-                            throw;
                         }
                         finally
                         {
