@@ -50,9 +50,18 @@ namespace quaraRia
                 var data = Encoding.UTF8.GetBytes(jsonData);
                 request.ContentLength = data.Length;
 
-                var stream = request.GetRequestStream();
-                stream.Write(data, 0, data.Length);
-                stream.Close();
+                try
+                {
+                    using (var stream = request.GetRequestStream())
+                    {
+                        stream.Write(data, 0, data.Length);
+                    }
+                }
+                catch (WebException e)
+                {
+                    SendMessage(e.Message + " " + jsonQuery + ":" + jsonData);
+                    return (HttpWebResponse)e.Response;
+                }
                 jsonQuery += ":" + jsonData;
             }
 

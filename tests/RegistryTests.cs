@@ -193,6 +193,12 @@ namespace EnicqTests
             string message;
             Assert.False(EnicqCommon.RunSchemaUpdate(12, "6.0.0", key, out message));
             Assert.Equal("SqlSchema service encountered a technical error.", message);
+            // a request with a body that nothing answers fails as one without
+            WhileTheRegistryIsDown(() =>
+            {
+                Assert.False(EnicqCommon.RunSchemaUpdate(12, "6.0.0", key, out message));
+                Assert.Equal("Unable to find SqlSchema service. Service is down or not responding.", message);
+            });
         }
 
         [Fact]
