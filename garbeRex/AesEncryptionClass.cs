@@ -11,7 +11,7 @@ namespace garbeRex
         public string SaltValue { get; set; }
         public int KeySize { get; set; }
         public int BlockSize { get; set; }
-        public PaddingMode PaddingMode { get; set; }
+        public PaddingMode PaddingMode { get; set; } = PaddingMode.PKCS7;
 
         public override string Encrypt(string plainText)
         {
@@ -29,7 +29,7 @@ namespace garbeRex
 
         protected override ICryptoTransform GetTransform(bool encryptor = true)
         {
-            var symmetricKey = new RijndaelManaged { Mode = CipherMode.CBC, KeySize = KeySize, BlockSize = BlockSize };
+            var symmetricKey = new RijndaelManaged { Mode = CipherMode.CBC, Padding = PaddingMode, KeySize = KeySize, BlockSize = BlockSize };
 
             var initVectorBytes = Encoding.ASCII.GetBytes(InitVector);
             var saltValueBytes = Encoding.ASCII.GetBytes(SaltValue);

@@ -22,7 +22,7 @@ namespace garbeRex
         public byte[] SaltValue { get; set; }
         public int KeySize { get; set; }
         public int BlockSize { get; set; }
-        public PaddingMode PaddingMode { get; set; }
+        public PaddingMode PaddingMode { get; set; } = PaddingMode.PKCS7;
         public CipherMode CipherMode { get; set; }
 
 
@@ -101,6 +101,7 @@ namespace garbeRex
             var cipher = new RijndaelManaged
             {
                 Mode = CipherMode,
+                Padding = PaddingMode,
                 KeySize = KeySize,
                 BlockSize = BlockSize
             };

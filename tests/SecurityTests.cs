@@ -64,6 +64,9 @@ namespace EnicqTests
             Assert.Equal("Ünïcode text", aes.Decrypt(cipher));
             Assert.Equal("", aes.Encrypt(""));
             Assert.Equal("", aes.Decrypt(""));
+            // the padding asked for is the one used: none adds no block to text of a whole block
+            aes.PaddingMode = PaddingMode.None;
+            Assert.Equal(16, Convert.FromBase64String(aes.Encrypt("sixteen chars ok")).Length);
 
             string hash = HashWrapper.Hash("password", 4);
             Assert.True(HashWrapper.Verify("password", hash));
