@@ -50,6 +50,7 @@ namespace quaraRia
                 var data = Encoding.UTF8.GetBytes(jsonData);
                 request.ContentLength = data.Length;
 
+                jsonQuery += ":" + jsonData;
                 try
                 {
                     using (var stream = request.GetRequestStream())
@@ -59,10 +60,9 @@ namespace quaraRia
                 }
                 catch (WebException e)
                 {
-                    SendMessage(e.Message + " " + jsonQuery + ":" + jsonData);
+                    SendMessage(e.Message + " " + jsonQuery);
                     return (HttpWebResponse)e.Response;
                 }
-                jsonQuery += ":" + jsonData;
             }
 
             return ReadJsonResponse(request, jsonQuery);

@@ -158,9 +158,10 @@ namespace EnicqTests
             // a hide criteria without fields holds for any record, and is written back without fields
             XNamespace ns = BusinessFieldDefinition.DefaultNamespace;
             var transcode = (BusinessFieldDefinition)RulesController.FieldDefinitions[DateTime.Now.Year]["TRANSCODE"];
-            transcode.InteractionRules = new XElement(ns + "Interactions", new XElement(ns + "Criteria", new XAttribute("Action", "Hide")));
+            var hide = new XElement(ns + "Criteria", new XAttribute("Action", "Hide"));
+            transcode.InteractionRules = new XElement(ns + "Interactions", hide);
             Assert.True(Record("FDISP=2").RecordData["TRANSCODE"].Hidden);
-            Assert.Equal(new XElement(ns + "Criteria", new XAttribute("Action", "Hide")).ToString(), transcode.InteractionRules.Elements().Single().ToString());
+            Assert.Equal(hide.ToString(), transcode.InteractionRules.Elements().Single().ToString());
         }
 
         [Fact]
